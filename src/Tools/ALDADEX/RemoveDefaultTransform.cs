@@ -1,0 +1,33 @@
+using Zalnovel.Ai;
+using Zalnovel.Model;
+using Zalnovel.Refactoring;
+
+namespace Zalnovel.Tools.ALDADEX
+{
+    /// <summary>
+    /// Rewrites a "Default" line into a numbered section that accepts any value.
+    /// </summary>
+    class RemoveDefaultTransform : StructureTransformationRule
+    {
+        public override MetaTextLine GetPattern()
+        {
+            var result = new MetaTextLine(0, "Default");
+            return result;
+        }
+
+        /// <summary>
+        /// A root with no parent is left unchanged but still counts as fired.
+        /// </summary>
+        public override bool Fire(MetaTextLine root, StructuralMatchResult match)
+        {
+            if (root.Parent != null)
+            {
+                // The index comes from the parent, so it follows the sibling sections already
+                // present.
+                var next = Refactor.QueryNextSectionIndex(root.Parent);
+                root.Value = next+" : *";
+            }
+            return true;
+        }
+    }
+}
