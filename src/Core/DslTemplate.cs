@@ -557,10 +557,11 @@ namespace Zalnovel.Core {
                             i = lStart;
                             Result += "\\<";
                         } else {
-                            // Because i has already moved past '>', this slice also takes one
-                            // extra character after it.
-                            var lExpr = format.Substring(lStart, i+1-lStart);
+                            // i has already moved past '>': the slice ends there, and i steps
+                            // back so that the for loop does not skip the next character.
+                            var lExpr = format.Substring(lStart, i-lStart);
                             Result += "(?"+lExpr+".*)";
+                            i--;
                         }
                         break;
                     case '>' :

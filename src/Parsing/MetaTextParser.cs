@@ -30,7 +30,7 @@ namespace Zalnovel.Parsing
 
 
         /// <summary>Разбор файла в кодировке 1251</summary>
-        public static MetaTextLine ParseFile(string file, IMetaTextLoggingStream reporter)
+        public static MetaTextLine ParseFile(string file, IMetaTextLoggingStream reporter = null)
         {
             if (reporter == null)
                 reporter = Terminator.Instance;

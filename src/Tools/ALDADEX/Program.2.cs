@@ -185,7 +185,7 @@ namespace Zalnovel.Tools.ALDADEX
 
                 // Self is removed so it is not counted or renamed like other globals; it gets the
                 // fixed register $Z below.
-                FGlobalVariables.Remove("Self");
+                FGlobalVariables.Remove("<Self>");
 
                 foreach (var handler in h.Nodes)
                 {

@@ -98,12 +98,9 @@ namespace Zalnovel.Tools.ALDADEX
 
                 if (proc.Start())
                 {
-                    // Output is read until exit.
-                    while (!proc.HasExited)
-                    {
-                        string v = proc.StandardOutput.ReadToEnd();
-                        Console.Write(v);
-                    }
+                    // Output is read to its end, which waits until the core closes it.
+                    string v = proc.StandardOutput.ReadToEnd();
+                    Console.Write(v);
                 }
 
                 // Returns FCode, set to 1 on any registered error.

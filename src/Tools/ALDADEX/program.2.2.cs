@@ -4195,8 +4195,8 @@ namespace Zalnovel.Tools.ALDADEX
             foreach (var node in line.Nodes)
             {
                 var key = node.Key;
-                // Only the last Call among children is expanded; the rest are found by the
-                // recursive pass.
+                // Only the last Call among children is expanded; FChanged makes Convert run
+                // another round for the rest.
                 if (key.StartsWith("Call"))
                 {
                     callPoint = node;
@@ -4257,6 +4257,7 @@ namespace Zalnovel.Tools.ALDADEX
                     }
 
                     callPoint.AddRange(toTransform.Nodes[0].Nodes);
+                    FChanged = true;
 
                     foreach (var node in line.Nodes)
                     {
@@ -4621,8 +4622,9 @@ namespace Zalnovel.Tools.ALDADEX
                 {
                     var def = value.Substring(7).Trim();
                     if (def.StartsWith("(") && def.EndsWith(")")) def = def.Substring(1, def.Length - 2);
-                    // Assumes "name in {list}" form; the body is repeated per value.
-                    var i = def.IndexOf("in");
+                    // Assumes "name in {list}" form; the body is repeated per value. The keyword
+                    // is the spaced " in ", so an "in" inside the name is passed over.
+                    var i = def.IndexOf(" in ", StringComparison.Ordinal) + 1;
 
                     var varname = def.Substring(0, i).Trim();
                     var name = def.Substring(i + 2).Trim();

@@ -1,0 +1,7 @@
+namespace Zalnovel.Tools.ALDADEX
+{
+    public enum ExitCodes
+    {
+        Ok
+    }
+}
