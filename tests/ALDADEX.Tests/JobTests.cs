@@ -62,7 +62,7 @@ namespace ALDADEX.Tests
         {
             string output;
             var code = Aldadex.Start(out output, "-mode", "x", "-inputdir", "in", "-output", "out");
-            Assert.NotEqual(0, code);
+            Assert.Equal(1, code);
             Assert.Contains("[ERROR]", output);
             Assert.Contains("aldadex.exe -mode <mode> -inputdir <inputdir> -output <output> -corepath <corepath>", output);
         }
