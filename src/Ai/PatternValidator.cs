@@ -179,9 +179,9 @@ namespace Zalnovel.Ai
             var fired = new List<MetaTextLine>();
             foreach (var p in pattern.Nodes)
             {
-                // Skips the pattern's own Error entry, which holds its message rather than a child
-                // rule.
-                if (p.Key == "Error") continue;
+                // Skips the pattern's own Error, Warning and QuickFix entries, which hold its
+                // message rather than a child rule.
+                if (p.Key == "Error" || p.Key == "Warning" || p.Key == "QuickFix") continue;
 
                 // The fired list stops two pattern entries from claiming the same child.
                 var r = CheckNode(p, root, fired, reporter);
@@ -301,7 +301,7 @@ namespace Zalnovel.Ai
         private static string SimplifyString(string pattern)
         {
             if (pattern.StartsWith("\"") && pattern.EndsWith("\""))
-                return pattern.Substring(1, pattern.Length - 2);
+                return pattern.Length > 1 ? pattern.Substring(1, pattern.Length - 2) : "";
             return pattern;
         }
 

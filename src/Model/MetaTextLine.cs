@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Zalnovel.Meta;
 using Zalnovel.Platform;
 using Zalnovel.Diagnostics;
@@ -49,9 +50,13 @@ namespace Zalnovel.Model
 
     private void RenameKey(string oldKey, string newKey, MetaTextLine l)
     {
-      // Remove first: Add would throw if the new key matched an entry still present.
-      FNodesIndex.Remove(oldKey);
-      FNodesIndex.Add(newKey, l);
+      // Only an entry that points at l moves; a key a sibling holds stays with it, and l is then
+      // left unindexed, as Insert does with a duplicate.
+      MetaTextLine indexed;
+      if (FNodesIndex.TryGetValue(oldKey, out indexed) && indexed == l)
+        FNodesIndex.Remove(oldKey);
+      if (!FNodesIndex.ContainsKey(newKey))
+        FNodesIndex.Add(newKey, l);
     }
 
     public MetaTextLine(int index, string data)
@@ -101,8 +106,8 @@ namespace Zalnovel.Model
         }
         else
         {
-          // A duplicate key is indexed under "-conflicted" plus the counter; the counter is never
-          // incremented, so a third duplicate overwrites the second's entry.
+          // A duplicate key is indexed under "-conflicted" plus the counter, which grows with
+          // each duplicate so that every one keeps its own entry.
           FNodesIndex[GetUniquePrefix("-conflicted") + l.Key] = l;
           FNodes.Add(l);
         }
@@ -114,7 +119,7 @@ namespace Zalnovel.Model
     private static int FCounter = 0;
     private static string GetUniquePrefix(string p)
     {
-      return p + FCounter;
+      return p + FCounter++;
     }
 
     /// <summary>
@@ -502,16 +507,18 @@ namespace Zalnovel.Model
     }
 
     /// <summary>
-    /// Compares key, value and child count, then each child by key; duplicate-key children are
-    /// matched against one indexed entry only.
+    /// Compares key, value and child count, then each child by key; each child of h2 is matched
+    /// once, so duplicate-key children are compared one to one.
     /// </summary>
     public static bool IsEqual(MetaTextLine h1, MetaTextLine h2)
     {
       if (h1.Key != h2.Key || h1.KeyValue != h2.KeyValue || h1.Nodes.Count != h2.Nodes.Count) return false;
+      var matched = new List<MetaTextLine>();
       foreach (var node in h1.Nodes)
       {
-        var t2node = h2.QueryNode(node.Key);
-        if (t2node == null || !IsEqual(node, t2node)) return false;
+        var t2node = h2.Nodes.FirstOrDefault(n => n.Key == node.Key && !matched.Contains(n) && IsEqual(node, n));
+        if (t2node == null) return false;
+        matched.Add(t2node);
       }
       return true;
     }
@@ -582,11 +589,14 @@ namespace Zalnovel.Model
     /// <returns>Cloned node</returns>
     public MetaTextLine Clone()
     {
-      // Index and flags such as NonUtx are not copied; clones start at 0.
+      // Index and flags such as NonUtx are not copied; clones start at 0. AddChild keeps
+      // duplicate-key children, as the parser does.
       MetaTextLine t = new MetaTextLine(0, Value);
       foreach (var node in Nodes)
       {
-        t.AddChildren(node.Clone());
+        var c = node.Clone();
+        t.AddChild(c);
+        c.Parent = t;
       }
       return t;
     }

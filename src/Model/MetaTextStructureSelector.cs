@@ -39,12 +39,11 @@ namespace Zalnovel.Model
           var mtl = root.QueryNode(pi.Name);
           if (mtl != null)
           {
-            // Any other property type gets the raw value string, so non-string properties without
-            // an attribute throw.
+            // Any other property type gets the value converted to it, as the selectors do.
             if (pi.PropertyType == typeof (MetaTextLine))
               pi.SetValue(r, mtl);
             else
-              pi.SetValue(r, mtl.KeyValue);
+              pi.SetValue(r, MetaTextTypeConverter.Convert(pi.PropertyType, mtl.KeyValue));
           }
         }
       }

@@ -41,10 +41,9 @@ namespace Zalnovel.Model
                 var sub = root.Nodes[Index].QueryNode(Name);
                 if (sub != null) return MetaTextTypeConverter.Convert(t, sub.KeyValue);
                 else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return new List<string>();
-                else if (IsMandatory != null) reporter.RegisterMessage(MetaTextSelectionMode.Key, root.Nodes[Index], IsMandatory);
+                else if (IsMandatory != null) { reporter.RegisterMessage(MetaTextSelectionMode.Key, root.Nodes[Index], IsMandatory); return null; }
             }
-            // Reached also after the inner mandatory report, so one missing key can register two
-            // messages, on the child and on the root.
+            // Reached when the index is past the children: the missing key is reported on the root.
             if (IsMandatory != null) reporter.RegisterMessage(MetaTextSelectionMode.Key, root, IsMandatory);
 
             // бракованный результат

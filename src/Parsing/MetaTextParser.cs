@@ -40,7 +40,10 @@ namespace Zalnovel.Parsing
                     string str = tr.ReadToEnd();
                     return Parse(str, reporter);
                 }
-            } catch { return null; }
+            } catch (Exception e) {
+                reporter.RegisterMessage(Severity.Error, e.Message);
+                return null;
+            }
         }
 
         /// <summary>Построчный разбор данных.</summary>
@@ -121,7 +124,7 @@ namespace Zalnovel.Parsing
 
                 // Following lines indented deeper than this one are attached raw as children
                 // without parsing. The loop stops at the first line that is not deeper, and line--
-                // lets the outer loop process that line.
+                // lets the outer loop process that line; a deeper last line is attached after it.
                 if (str.EndsWith("@nonutx")) {
                     int inner = 0;
                     var first = line;
@@ -141,6 +144,8 @@ namespace Zalnovel.Parsing
                     }
                     if ((line > first) && (inner <= offset))
                         line--;
+                    else if (inner > offset) // the block runs to the last line, which is kept too
+                        current.AddChild(new MetaTextLine(line, original));
                 }
             }
 

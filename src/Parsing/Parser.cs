@@ -50,7 +50,7 @@ namespace Zalnovel.Parsing
 						// a unit, so its brackets do not change the level.
 						var bundle = options.MatchBundle(source, i, activeBundle.Priority);
 						if (bundle != null) {
-							var inside = SelectBalancedToken(source, i, border, options, bundle);
+							var inside = SelectBalancedToken(source, i + bundle.OpeningToken.Length, border, options, bundle);
 							i = inside.Item2;
 						} else if (CheckTokenInPosition(source, ref i, activeBundle.OpeningToken)) { // метка вложенного выражения
 							level++;
@@ -67,9 +67,10 @@ namespace Zalnovel.Parsing
 					while (i < border) {
 						var bundle = options.MatchBundle(source, i, activeBundle.Priority);
 						if (bundle != null) {
-							var inside = SelectBalancedToken(source, i, border, options, bundle);
+							var inside = SelectBalancedToken(source, i + bundle.OpeningToken.Length, border, options, bundle);
 							i = inside.Item2;
 						} else if (CheckTokenInPosition(source, ref i, activeBundle.MaskToken)) {
+							if (i < border) i++; // the masked character
 						} else if (CheckTokenInPosition(source, ref i, activeBundle.OpeningToken)) { // метка вложенного выражения
 							level++;
 						} else if (CheckTokenInPosition(source, ref i, activeBundle.ClosingToken)) {
@@ -84,7 +85,7 @@ namespace Zalnovel.Parsing
 				if (string.IsNullOrEmpty(activeBundle.MaskToken)) {
 					while (i < border) {
 						if (CheckTokenInPosition(source, ref i, activeBundle.ClosingToken)) {
-							break;
+							return new Tuple<string, int>(source.Substring(start, i - start - 1), i);
 						}
 						i++;
 					}
@@ -92,9 +93,10 @@ namespace Zalnovel.Parsing
 					
 					while (i < border) {
 						if (CheckTokenInPosition(source, ref i, activeBundle.MaskToken)) {
+							if (i < border) i++; // the masked character
 						} else {
 							if (CheckTokenInPosition(source, ref i, activeBundle.ClosingToken)) {
-								break;
+								return new Tuple<string, int>(source.Substring(start, i - start - 1), i);
 							}
 							i++;
 						}
@@ -103,9 +105,9 @@ namespace Zalnovel.Parsing
 				}
 			}
 
-			// Reached when the border comes before a matching closer. The last character before
-			// the border is then dropped as if it were the closer.
-			return new Tuple<string, int>(source.Substring(start, i - start - 1), i);
+			// Reached when the border comes before a matching closer: the text up to the border is
+			// returned whole.
+			return new Tuple<string, int>(source.Substring(start, i - start), i);
 
 		}
 	}

@@ -23,8 +23,8 @@ namespace Zalnovel.Platform {
       }
 
       // Used off STA or after a failed attempt. The caller blocks on Join until the STA helper
-      // finishes.
-      var utilityThreadContext = new Thread(() => Clipboard.SetText(text));
+      // finishes; a clipboard still locked there is given up, as above, not left to end the process.
+      var utilityThreadContext = new Thread(() => { try { Clipboard.SetText(text); } catch (Exception) { } });
       utilityThreadContext.SetApartmentState(ApartmentState.STA);
       utilityThreadContext.Start();
       utilityThreadContext.Join();

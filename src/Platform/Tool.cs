@@ -45,8 +45,8 @@ namespace Zalnovel.Platform {
 
                 string output = "";
 
-                // The redirected stream is read to its end before ExitCode is read, so the child
-                // cannot stall on a full pipe.
+                // The redirected stream is read to its end, and the exit awaited, before ExitCode is
+                // read, so the child cannot stall on a full pipe.
                 if (catchStdErr) {
                     while (!process.StandardError.EndOfStream) {
                         if (process.StandardError.Peek() != -1) {
@@ -70,6 +70,7 @@ namespace Zalnovel.Platform {
                     }
                 }
 
+                process.WaitForExit();
                 return process.ExitCode;
             }
             catch (Exception) {

@@ -65,6 +65,10 @@ namespace ALDADEX.Tests
             new PatternValidator().Check(collection, Tree("l\n  It1\n  Bad\n"), recorder);
             Assert.Equal(new[] { "Bad [E4]", "l [E5]" }, recorder.Messages);
             Assert.False(new PatternValidator().Check(Tree("x : Unknown\n"), Tree("l\n"), recorder));
+
+            recorder.Messages.Clear();
+            new PatternValidator().Check(Tree("Root : Explicit\n  Warning : 6\n  A : Optional\n    Name : Goal\n"), Tree("x\n  Goal\n  Extra\n"), recorder);
+            Assert.Equal(new[] { "Extra [W6]" }, recorder.Messages);
         }
     }
 }

@@ -35,6 +35,27 @@ namespace ALDADEX.Tests
         }
 
         [Fact]
+        public void ChildrenWithOneKeyStayApart()
+        {
+            var parent = new MetaTextLine(0, "p");
+            var a = parent.AddChildren("a", 1);
+            parent.AddChildren("d", 2).Key = "a";
+            Assert.Same(a, parent.QueryNode("a"));
+
+            var tree = MetaTextParser.Parse("t\n  x : 1\n  x : 2\n", new Recorder()).QueryNode("t");
+            var first = tree.Nodes[0];
+            tree.Nodes[1].KeyValue = "3";
+            Assert.Same(first, tree.QueryNode("x"));
+            Assert.Equal(tree.Serialize(), tree.Clone().Serialize());
+        }
+
+        public class Limits
+        {
+            public int Count { get; set; }
+            public bool Strict { get; set; }
+        }
+
+        [Fact]
         public void SerializeWritesKeyValueLines()
         {
             var root = MetaTextParser.Parse("a : 1 ; note\n  b\n    c :   x\n", new Recorder());
@@ -59,6 +80,10 @@ namespace ALDADEX.Tests
             Assert.Equal(new[] { "fast", "ui" }, t.Tags);
             Assert.True(t.HasRequirement("R1"));
             Assert.Equal("2", t.Stage);
+
+            var limits = MetaTextObjectLoader.Deserialize<Limits>(MetaTextParser.Parse("Count : 3\nStrict : True\n", new Recorder()), new Recorder());
+            Assert.Equal(3, limits.Count);
+            Assert.True(limits.Strict);
         }
     }
 }

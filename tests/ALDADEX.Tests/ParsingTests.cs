@@ -46,6 +46,25 @@ namespace ALDADEX.Tests
             Assert.Equal(2, a.Nodes.Count);
             Assert.Equal("      y", a.Nodes[1].Value);
             Assert.NotNull(root.QueryNode("b"));
+            var lines = MetaTextParser.Parse(new[] { "a : @nonutx", "  x : 1", "  y" }, new Recorder());
+            Assert.Equal(new[] { "x", "y" }, lines.QueryNode("a").GetChildKeyNames());
+        }
+
+        [Fact]
+        public void BalancedTokensSkipMasksAndInnerStrings()
+        {
+            var strings = new BalancedSelectorOptions(TokenBundle.StringBundle);
+            Assert.Equal("a\\\"b", Parser.SelectBalancedToken("\"a\\\"b\" c", 0, 8, strings).Item1);
+            Assert.Equal("abc", Parser.SelectBalancedToken("\"abc", 0, 4, strings).Item1);
+            Assert.Equal("", Parser.SelectBalancedToken("x\"", 1, 2, strings).Item1);
+            var masked = new BalancedSelectorOptions(new TokenBundle("(", ")", "\\", true));
+            Assert.Equal("a\\)b", Parser.SelectBalancedToken("(a\\)b)", 0, 6, masked).Item1);
+            foreach (var mask in new[] { "", "\\" })
+            {
+                var brackets = new BalancedSelectorOptions(new TokenBundle("(", ")", mask, true));
+                brackets.AddBundle(TokenBundle.StringBundle);
+                Assert.Equal("a \")\" b", Parser.SelectBalancedToken("(a \")\" b)", 0, 9, brackets).Item1);
+            }
         }
 
         [Fact]
