@@ -43,13 +43,13 @@ namespace Zalnovel.Core {
         public string DslString {
             get {
                 // Re-reads the raw text each time, so the trailing "..." or "*" marker is stripped
-                // from the returned value but the stored field is left holding the raw text.
-                FDslString = FBody.QueryNode("DSL").KeyValue;
-                if (FDslString.EndsWith("...")) {
-                    return FDslString.Substring(0, FDslString.Length - 3).Trim();
-                } else if (FDslString.EndsWith("*")) {
-                    return FDslString.Substring(0, FDslString.Length - 1).Trim();
-                } else return FDslString;
+                // from the returned value; the stored field keeps what loading made of it.
+                var lDslString = FBody.QueryNode("DSL").KeyValue;
+                if (lDslString.EndsWith("...")) {
+                    return lDslString.Substring(0, lDslString.Length - 3).Trim();
+                } else if (lDslString.EndsWith("*")) {
+                    return lDslString.Substring(0, lDslString.Length - 1).Trim();
+                } else return lDslString;
             }
         }
 
@@ -80,7 +80,7 @@ namespace Zalnovel.Core {
             if (key.Parent != null && (key.Parent.Key.StartsWith("Call ") || key.Parent.Key == "Set")) return false;
             // An exact key match wins before any regex is built.
             if (key.Key == FDslString) return true;
-            if (FIsVariardic || FIsClosure || FIsMethod || FIsMultiVariardic) {
+            if (FIsVariardic || FIsClosure || FIsMethod || FIsMultiVariardic || FIsOperator) {
                 var m = DslRegex.Match(key.Value.Trim());
                 if (m.Success) {
                     // A "Where" constraint is only checked for patterns containing "$".
@@ -133,19 +133,19 @@ namespace Zalnovel.Core {
 
         /// <summary>
         /// Each marker becomes a greedy named group and the text around it is escaped. Markers are
-        /// searched in order $, ..., ..1., ..2., ..3.; a marker at index 0 is not substituted.
+        /// searched in order $, ..., ..1., ..2., ..3.; a marker at index 0 is substituted too.
         /// </summary>
         private static string MakeDslRegexStr(string x) {
             var lIndex = x.IndexOf("$", StringComparison.Ordinal);
-            if (lIndex > 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<obj>.*)" + MakeDslRegexStr(x.Substring(lIndex+1));
+            if (lIndex >= 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<obj>.*)" + MakeDslRegexStr(x.Substring(lIndex+1));
             lIndex = x.IndexOf("...", StringComparison.Ordinal);
-            if (lIndex > 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<var>.*)" + MakeDslRegexStr(x.Substring(lIndex + 3));
+            if (lIndex >= 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<var>.*)" + MakeDslRegexStr(x.Substring(lIndex + 3));
             lIndex = x.IndexOf("..1.", StringComparison.Ordinal);
-            if (lIndex > 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<var1>.*)" + MakeDslRegexStr(x.Substring(lIndex + 4));
+            if (lIndex >= 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<var1>.*)" + MakeDslRegexStr(x.Substring(lIndex + 4));
             lIndex = x.IndexOf("..2.", StringComparison.Ordinal);
-            if (lIndex > 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<var2>.*)" + MakeDslRegexStr(x.Substring(lIndex + 4));
+            if (lIndex >= 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<var2>.*)" + MakeDslRegexStr(x.Substring(lIndex + 4));
             lIndex = x.IndexOf("..3.", StringComparison.Ordinal);
-            if (lIndex > 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<var3>.*)" + MakeDslRegexStr(x.Substring(lIndex + 4));
+            if (lIndex >= 0) return MakeRegexStr(x.Substring(0, lIndex)) + "(?<var3>.*)" + MakeDslRegexStr(x.Substring(lIndex + 4));
             return MakeRegexStr(x);
         }
 
@@ -265,7 +265,7 @@ namespace Zalnovel.Core {
                     for (; i < lParent.Nodes.Count;i++) {
                         x.Parent.AddChildren(lParent.Nodes[i].Clone());
                     }
-                } else {
+                } else if (x.Body != null) { // a section the line leaves out injects nothing
                     if (x.Body.Nodes.Count > 0) {
                         Merge(x.Parent, x.Body.Nodes);
                     } else {
@@ -310,7 +310,6 @@ namespace Zalnovel.Core {
                 foreach (var x in lRemovedNext) {
                     key.Parent.RemoveNode(x);
                 }
-                lRemoveNext = false;
             }
             var lMParent = key.Parent;
             if (lMParent != null) {
@@ -521,9 +520,9 @@ namespace Zalnovel.Core {
         }
 
         /// <summary>
-        /// Turns a format into a regex: the space and ( ) - characters are escaped, and a balanced
-        /// "&lt;name&gt;" becomes a greedy named group "(?&lt;name&gt;.*)". An unbalanced "&lt;" is
-        /// escaped as a literal.
+        /// Turns a format into a regex: a space matches any white space, other characters are
+        /// escaped, and a balanced "&lt;name&gt;" becomes a greedy named group "(?&lt;name&gt;.*)".
+        /// An unbalanced "&lt;" is escaped as a literal.
         /// </summary>
         private static string MakeRegexStr(string format) { 
             var Result = "";
@@ -571,7 +570,7 @@ namespace Zalnovel.Core {
                         Result += "\\-";
                         break ;
                     default:
-                        Result += format[i];
+                        Result += Regex.Escape(format[i].ToString());
                         break;
                 } 
             }

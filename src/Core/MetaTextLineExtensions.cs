@@ -42,8 +42,9 @@ namespace Zalnovel.Core {
             // An unclosed '<' is treated as if no parameter were present.
             if (lCount > 0) j = -1;
             var c = i.IndexOf(",", StringComparison.Ordinal);
-            // A comma with no parameter at all is invalid; text with neither is accepted.
-            if (i0 < 0 && j < 0 && c >= 0) {
+            // A comma with no parameter, or with an unclosed one, is invalid; text with neither is
+            // accepted.
+            if (j < 0 && c >= 0) {
                 return false;
             }
             if (j >= 0) {

@@ -51,8 +51,7 @@ namespace Zalnovel.Core {
         public static string MakeStringList(IList<string>  list) {
             var lResult = "";
             var lCount = list.Count;
-            // Returns "" for a single item too, not just for an empty list.
-            if (lCount <= 1) return "";
+            if (lCount < 1) return "";
             lResult = lResult + "\"" + list[0] + "\"";
             for (int i = 1; i < lCount; i++) {
                 lResult = lResult + ", \"" + list[i] + "\"";

@@ -28,6 +28,7 @@ namespace ALDADEX.Tests
                           "    Timer.Repeat : 1\n      Times : <Count>\n    Receive\n      1 : <Timer>\n        [[Body]]\n");
             var handler = Handler("  Repeat 3 times\n    Body\n      Raise\n        Tick : 1\n");
             var types = new Dictionary<string, List<string>>();
+            Assert.Equal("Repeat", dsl.DslString);
             Assert.True(dsl.IsApplicable(handler.Nodes[0], types));
             Assert.False(dsl.Transform(handler.Nodes[0], null));
             Assert.Equal("Start : 1\n  Send : <Timer>\n    Timer.Repeat : 1\n      Times : 3\n    Receive\n      1 : <Timer>\n        Raise\n          Tick : 1\n",
@@ -51,9 +52,43 @@ namespace ALDADEX.Tests
             var dsl = Dsl("DSL : WaitFor ...\nTemplate\n  Send : <Timer>\n    Timer.Start : 1\n      Period : ...\n" +
                           "    Receive\n      1 : <Timer>\n        [[Next]]\n");
             var handler = Handler("  WaitFor 100\n  Raise\n    Tick : 1\n");
-            dsl.Transform(handler.Nodes[0], handler.Nodes[1]);
+            Assert.True(dsl.Transform(handler.Nodes[0], handler.Nodes[1]));
             Assert.Equal("Start : 1\n  Send : <Timer>\n    Timer.Start : 1\n      Period : 100\n    Receive\n      1 : <Timer>\n        Raise\n          Tick : 1\n",
                 handler.Serialize().Replace("\r", ""));
+        }
+
+        [Fact]
+        public void OperatorAndLeadingMarkerPatternsApply()
+        {
+            var types = new Dictionary<string, List<string>>();
+            var increment = Dsl("DSL : @++\nTemplate\n  Set\n    @ : <add:@,1>\n");
+            var handler = Handler("  <Count>++\n");
+            Assert.True(increment.IsApplicable(handler.Nodes[0], types));
+            increment.Transform(handler.Nodes[0], null);
+            Assert.Equal("Start : 1\n  Set\n    <Count> : <add:<Count>,1>\n", handler.Serialize().Replace("\r", ""));
+
+            var clear = Dsl("DSL : $.Clear\nTemplate\n  Send : $\n    Queue.Clear : 1\n");
+            handler = Handler("  Peer.Clear\n");
+            Assert.True(clear.IsApplicable(handler.Nodes[0], types));
+            clear.Transform(handler.Nodes[0], null);
+            Assert.Equal("Start : 1\n  Send : <Peer>\n    Queue.Clear : 1\n", handler.Serialize().Replace("\r", ""));
+        }
+
+        [Fact]
+        public void SectionTheLineLeavesOutInjectsNothing()
+        {
+            var dsl = Dsl("DSL : Notify ...\n  Extra : section\nTemplate\n  Send : <Logger>\n    Note : 1\n      Text : ...\n      [[Extra]]\n");
+            var handler = Handler("  Notify hi\n");
+            dsl.Transform(handler.Nodes[0], null);
+            Assert.Equal("Start : 1\n  Send : <Logger>\n    Note : 1\n      Text : hi\n", handler.Serialize().Replace("\r", ""));
+        }
+
+        [Fact]
+        public void StringListQuotesEachItem()
+        {
+            Assert.Equal("\"a\"", ProjectInfrastructure.MakeStringList(new[] { "a" }));
+            Assert.Equal("\"a\", \"b\"", ProjectInfrastructure.MakeStringList(new[] { "a", "b" }));
+            Assert.Equal("", ProjectInfrastructure.MakeStringList(new string[0]));
         }
 
         [Fact]

@@ -73,6 +73,47 @@ namespace ALDADEX.Tests
         }
 
         [Fact]
+        public void EqualActivatorFactsInOneSectionAreKept()
+        {
+            Assert.Contains("      Reply : 1\n        Kind : 5\n", Compile(Project(
+                "    Receive\n" +
+                "      1 : *\n" +
+                "        Go : 1\n" +
+                "          Kind : 5\n" +
+                "        Go.Extra : 1\n" +
+                "          Kind : 5\n" +
+                "        Send : <Peer>\n" +
+                "          Reply : 1\n" +
+                "            Kind : ?activator.Kind", "")));
+        }
+
+        [Fact]
+        public void SourceIdIsStoredPastAHandlerWithADashSection()
+        {
+            var folder = Project(
+                "    Receive\n" +
+                "      1 : -\n" +
+                "        Go : 1\n" +
+                "        Send : <Peer>\n" +
+                "          Pong : 1\n" +
+                "            From : ?activator.SourceId\n" +
+                "      2 : <Peer>\n" +
+                "        Go.Done : 1\n" +
+                "  OnB\n" +
+                "    Send : <Peer>\n" +
+                "      Hello : 1\n" +
+                "    Receive\n" +
+                "      1 : <Peer>\n" +
+                "        Query : 1\n" +
+                "        Send : <Peer>\n" +
+                "          Reply : 1\n" +
+                "            From : ?activator.SourceId", "");
+            Aldadex.Write(folder, "hnd.utx", "hnd", "  States", "    Idle", "      Transitions",
+                "        Go : Idle", "          Handler : Start", "        Query : Idle", "          Handler : OnB");
+            Assert.Contains("        From : $A\n    Store\n      SourceId : $A\n", Compile(folder));
+        }
+
+        [Fact]
         public void SelfGetsTheFixedRegister()
         {
             var folder = Project(

@@ -110,6 +110,8 @@ namespace ALDADEX.Tests
                 "      B : Sensor",
                 "        Links",
                 "          A : Feed",
+                "            Create : yes",
+                "          A.Valve : Drain",
                 "    Links",
                 "      7 : directed",
                 "        From : A",
@@ -132,7 +134,8 @@ namespace ALDADEX.Tests
             Assert.Contains("      A.Motor : Engine\n        Rate : 5\n      A.Valve : Gate\n", scheme);
             Assert.Contains("      01 : directed\n        From : A\n        To : B\n", scheme);
             Assert.Contains("      02 : directed\n        From : A.Motor\n        To : A.Valve\n", scheme);
-            Assert.Contains("      03 : directed\n        To : A\n        From : B\n        Role : Feed\n", scheme);
+            Assert.Contains("      03 : directed\n        To : A\n        From : B\n        Role : Feed\n        Create : yes\n", scheme);
+            Assert.Contains("      04 : directed\n        To : A.Valve\n        From : B\n        Role : Drain\n", scheme);
         }
 
         [Fact]
@@ -163,6 +166,9 @@ namespace ALDADEX.Tests
             var packed = tar.StandardOutput.ReadToEnd();
             tar.WaitForExit();
             Assert.Contains("  Goal : g", packed);
+
+            var code = Aldadex.Start(out output, "-mode", "x", "-inputdir", "\"" + folder + "\"", "-output", "out.tar", "-corepath", "/bin/false");
+            Assert.Equal(1, code);
         }
 
         [Fact]

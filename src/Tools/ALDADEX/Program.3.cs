@@ -101,9 +101,11 @@ namespace Zalnovel.Tools.ALDADEX
                     // Output is read to its end, which waits until the core closes it.
                     string v = proc.StandardOutput.ReadToEnd();
                     Console.Write(v);
+                    proc.WaitForExit();
+                    if (FCode == 0) FCode = proc.ExitCode;
                 }
 
-                // Returns FCode, set to 1 on any registered error.
+                // Returns FCode, set to 1 on any registered error, else the core's exit code.
                 return FCode;
             }
             catch (Exception dat)
@@ -192,7 +194,7 @@ namespace Zalnovel.Tools.ALDADEX
 
                         linkSection.AddChildren("Role", cmd);
 
-                        var create = moreLinks.QueryNode("Create");
+                        var create = section.QueryNode("Create");
 
                         if (create != null) linkSection.AddChildren("Create", create.KeyValue);
 
@@ -377,7 +379,10 @@ namespace Zalnovel.Tools.ALDADEX
             catch (Exception err)
             {
                 if (!(err is DirectoryNotFoundException))
+                {
                     Console.WriteLine(@"[FATAL] {0}", err.Message);
+                    throw;
+                }
             }
 
             Directory.CreateDirectory(debug.Replace("\\", Path.DirectorySeparatorChar.ToString()));

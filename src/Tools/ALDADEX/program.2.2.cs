@@ -63,9 +63,8 @@ namespace Zalnovel.Tools.ALDADEX
                         var verify = handler.QueryNode("Verify");
                         if (verify != null)
                         {
-                            foreach (var v in verify.Nodes)
-                                if (v.KeyValue == "-")
-                                    return;
+                            if (verify.Nodes.Any(v => v.KeyValue == "-"))
+                                continue;
 
                             foreach (var v in verify.Nodes)
                             {
@@ -546,7 +545,7 @@ namespace Zalnovel.Tools.ALDADEX
                     // Child lines are concatenated onto the opening line, turning a multi-line
                     // lambda into one value.
                     data += node.Value.Trim();
-                    l.Parent = null;
+                    node.Parent = null;
                 }
                 l.Clear();
                 l.KeyValue = data;
@@ -558,7 +557,7 @@ namespace Zalnovel.Tools.ALDADEX
                 foreach (var node in l.Nodes)
                 {
                     data += node.Value.Trim();
-                    l.Parent = null;
+                    node.Parent = null;
                 }
                 l.Clear();
                 l.KeyValue = data;
@@ -827,7 +826,7 @@ namespace Zalnovel.Tools.ALDADEX
                                 {
                                     if (IsConstant(item2.KeyValue))
                                     {
-                                        knFacts.Add(@"?activator." + item2.Key, item2.KeyValue);
+                                        knFacts[@"?activator." + item2.Key] = item2.KeyValue;
                                     }
                                 }
                             }
