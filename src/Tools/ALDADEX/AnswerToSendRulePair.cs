@@ -61,11 +61,11 @@ namespace Zalnovel.Tools.ALDADEX {
             root.Key = "Send";                      //This is the key part
             root.KeyValue = "?activator.SourceId";
 
-            MetaTextLine rn = root.AddNode(message_name);       //We got a reference to the newly inserted node for easy customization
+            MetaTextLine messageNode = root.AddNode(message_name);       //We got a reference to the newly inserted node for easy customization
 
             // Only an empty id is replaced, so an id already set on the node is kept.
-            if(string.IsNullOrEmpty(rn.KeyValue))               //A non-identified body gets a default id
-                rn.KeyValue = "1";
+            if(string.IsNullOrEmpty(messageNode.KeyValue))               //A non-identified body gets a default id
+                messageNode.KeyValue = "1";
 
             return true;        //Signal the caller that we succeeded
         }

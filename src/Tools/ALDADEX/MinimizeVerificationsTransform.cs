@@ -21,7 +21,7 @@ namespace Zalnovel.Tools.ALDADEX
             // Reusing these variable names in branch 1 makes TrySetVariable reject any mismatch.
             var activator = from.AddChildren("<sm-variable(Activator)>", "<sm-variable(Generation)>");
 
-            var initial = activator.AddChildren("<sm-variable(Param)>", "False");
+            activator.AddChildren("<sm-variable(Param)>", "False");
 
             // Each branch needs exactly one extra node besides the fixed sections; it is captured
             // as Reaction1 or Reaction2.
@@ -33,7 +33,7 @@ namespace Zalnovel.Tools.ALDADEX
 
             var from2 = mapping.AddChildren("1", "<sm-variable(From)>");
             var activator2 = from2.AddChildren("<sm-variable(Activator)>", "<sm-variable(Generation)>");
-            var nonInitial = activator2.AddChildren("<sm-variable(Param)>", "True");
+            activator2.AddChildren("<sm-variable(Param)>", "True");
 
             from2.AddChildren("<sm-node(Reaction2)>", "<sm-*>");
             from2.AddChildren("<sm-optional-section(Set)>", "<sm-*>").AddChildren("<sm-collection(c21)>", "");

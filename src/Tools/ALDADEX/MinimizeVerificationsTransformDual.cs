@@ -19,7 +19,7 @@ namespace Zalnovel.Tools.ALDADEX
             var mapping = result.AddChildren("Verify", "");
             var from = mapping.AddChildren("0", "<sm-variable(From)>");
             var activator = from.AddChildren("<sm-variable(Activator)>", "<sm-variable(Generation)>");
-            var initial = activator.AddChildren("<sm-variable(Param)>", "True");
+            activator.AddChildren("<sm-variable(Param)>", "True");
 
             // Each branch needs exactly one non-section node besides the optional Set and Store
             // sections.
@@ -29,7 +29,7 @@ namespace Zalnovel.Tools.ALDADEX
 
             var from2 = mapping.AddChildren("1", "<sm-variable(From)>");
             var activator2 = from2.AddChildren("<sm-variable(Activator)>", "<sm-variable(Generation)>");
-            var nonInitial = activator2.AddChildren("<sm-variable(Param)>", "False");
+            activator2.AddChildren("<sm-variable(Param)>", "False");
 
             // Branch 1's extra node is captured as Reaction2, which Fire uses to find that branch.
             from2.AddChildren("<sm-node(Reaction2)>", "<sm-*>");

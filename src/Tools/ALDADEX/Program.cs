@@ -18,7 +18,7 @@ namespace Zalnovel.Tools.ALDADEX
             FTransformator.AddRule(new AnswerShortTransform());
             FTransformator.AddRule(new SentToTargetTransform());
             FTransformator.AddRule(new SentSelfTargetTransform());
-            FTransformator.AddRule(new SentSelfTargetTransform2());
+            FTransformator.AddRule(new SentSelfRegisterTransform());
 
             FOptimizer.AddRule(new MinimizeVerificationsTransform());
             FOptimizer.AddRule(new MinimizeVerificationsTransformDual());

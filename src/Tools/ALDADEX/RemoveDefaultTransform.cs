@@ -11,8 +11,7 @@ namespace Zalnovel.Tools.ALDADEX
     {
         public override MetaTextLine GetPattern()
         {
-            var result = new MetaTextLine(0, "Default");
-            return result;
+            return new MetaTextLine(0, "Default");
         }
 
         /// <summary>
@@ -24,8 +23,7 @@ namespace Zalnovel.Tools.ALDADEX
             {
                 // The index comes from the parent, so it follows the sibling sections already
                 // present.
-                var next = Refactor.QueryNextSectionIndex(root.Parent);
-                root.Value = next+" : *";
+                root.Value = Refactor.QueryNextSectionIndex(root.Parent) + " : *";
             }
             return true;
         }

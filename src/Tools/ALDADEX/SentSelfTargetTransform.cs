@@ -11,8 +11,7 @@ namespace Zalnovel.Tools.ALDADEX
     {
         public override MetaTextLine GetPattern()
         {
-            var result = new MetaTextLine(0, "Send : <Self>");
-            return result;
+            return new MetaTextLine(0, "Send : <Self>");
         }
 
         /// <summary>

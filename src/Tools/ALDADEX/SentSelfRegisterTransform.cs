@@ -1,17 +1,18 @@
 using Zalnovel.Ai;
+using Zalnovel.Core;
 using Zalnovel.Model;
 
 namespace Zalnovel.Tools.ALDADEX
 {
     /// <summary>
-    /// Turns a "Send : $Z" line into a Raise line; "$Z" is compared as literal text by the matcher.
+    /// Turns a Send to the Self register ("Send : $Z") into a Raise line; "$Z" is compared as
+    /// literal text by the matcher.
     /// </summary>
-    class SentSelfTargetTransform2 : StructureTransformationRule
+    class SentSelfRegisterTransform : StructureTransformationRule
     {
         public override MetaTextLine GetPattern()
         {
-            var result = new MetaTextLine(0, "Send : $Z");
-            return result;
+            return new MetaTextLine(0, "Send : " + H.Registers.Self);
         }
 
         /// <summary>
