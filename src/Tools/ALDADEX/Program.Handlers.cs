@@ -72,8 +72,7 @@ namespace Zalnovel.Tools.ALDADEX
             FixParents(handlers);
 
             Console.WriteLine(@"[AI] Применение правил трансформации");
-            var k1 = FTransformator.Fire(handlers);
-            Console.WriteLine(@"[AI] Сработало правил: {0}", k1);
+            Console.WriteLine(@"[AI] Сработало правил: {0}", FTransformator.Fire(handlers));
 
             FixParents(handlers);
             // FCounter is reset because ExpandOn numbers new Receive sections from it.
@@ -287,8 +286,7 @@ namespace Zalnovel.Tools.ALDADEX
                 {
                     if (h.Key == "<root>") continue;
                     Console.WriteLine(@"[AI] Оптимизация обработчиков");
-                    var k2 = FOptimizer.Fire(h.Nodes);
-                    Console.WriteLine(@"[AI] Сработало правил: {0}", k2);
+                    Console.WriteLine(@"[AI] Сработало правил: {0}", FOptimizer.Fire(h.Nodes));
                     // Handler type flags are computed last, after optimizer rules, since they
                     // depend on the final Verify/Send/Store layout.
                     CalculateHandlerTypes(h, stateMachine);
@@ -296,11 +294,11 @@ namespace Zalnovel.Tools.ALDADEX
 
                 FixParents(stateMachine);
                 RewriteStateMachine(stateMachine);
-                var cc = machine.Serialize().TrimStart();
+                var machineCode = machine.Serialize().TrimStart();
                 // Outputs are written in Windows-1251, matching the encoding used to read and emit
                 // every .utx file here.
                 File.WriteAllBytes(obj + Path.DirectorySeparatorChar + Path.GetFileName(root) + ".utx",
-                    System.Text.Encoding.GetEncoding(1251).GetBytes(cc)
+                    System.Text.Encoding.GetEncoding(1251).GetBytes(machineCode)
                 );
             }
 

@@ -27,7 +27,7 @@ namespace Zalnovel.Tools.ALDADEX
             {
                 var input = args.Input;
                 var output = args.Output;
-                var uccd = args.CorePath;
+                var corePath = args.CorePath;
 
                 // Surrounding quotes in the input path are removed.
                 if (input.StartsWith("\"")) input = input.Substring(1);
@@ -92,15 +92,14 @@ namespace Zalnovel.Tools.ALDADEX
                     }
                 }
 
-                proc.StartInfo.FileName = uccd;
+                proc.StartInfo.FileName = corePath;
 
-                Console.WriteLine(@"Starting : {0}", uccd);
+                Console.WriteLine(@"Starting : {0}", corePath);
 
                 if (proc.Start())
                 {
                     // Output is read to its end, which waits until the core closes it.
-                    string v = proc.StandardOutput.ReadToEnd();
-                    Console.Write(v);
+                    Console.Write(proc.StandardOutput.ReadToEnd());
                     proc.WaitForExit();
                     if (FCode == 0) FCode = proc.ExitCode;
                 }
@@ -108,9 +107,9 @@ namespace Zalnovel.Tools.ALDADEX
                 // Returns FCode, set to 1 on any registered error, else the core's exit code.
                 return FCode;
             }
-            catch (Exception dat)
+            catch (Exception err)
             {
-                Console.WriteLine(dat.ToString());
+                Console.WriteLine(err.ToString());
                 return -1;
             }
         }
@@ -127,10 +126,10 @@ namespace Zalnovel.Tools.ALDADEX
                     file, obj + Path.DirectorySeparatorChar + fileName
                 );
 
-                var c = fileName.ToLower();
+                var lowerName = fileName.ToLower();
 
                 // Module, watermark and UI files are copied but not processed.
-                if (c != @"module.utx" && c != @"watermark.utx" && c != @"ui.utx")
+                if (lowerName != @"module.utx" && lowerName != @"watermark.utx" && lowerName != @"ui.utx")
                 {
                     modules.Add(obj + Path.DirectorySeparatorChar + fileName);
                 }
@@ -180,19 +179,17 @@ namespace Zalnovel.Tools.ALDADEX
                 if (moreLinks != null)
                 {
                     removeLinks.Add(instance);
-                    foreach (var linksection in moreLinks.Nodes)
+                    foreach (var section in moreLinks.Nodes)
                     {
-                        var section = linksection;
-
                         FSections++;
 
                         var linkSection = links.AddChildren(FSections.ToString(), "directed");
                         linkSection.AddChildren("To", section.Key);
                         linkSection.AddChildren("From", instance.Key);
 
-                        var cmd = string.IsNullOrEmpty(section.KeyValue) ? section.Key : section.KeyValue;
+                        var role = string.IsNullOrEmpty(section.KeyValue) ? section.Key : section.KeyValue;
 
-                        linkSection.AddChildren("Role", cmd);
+                        linkSection.AddChildren("Role", role);
 
                         var create = section.QueryNode("Create");
 
@@ -213,11 +210,10 @@ namespace Zalnovel.Tools.ALDADEX
             // Links are renumbered with 2 digits, 3 when over 99.
             if (links.Nodes.Count > 99) filler = 3;
 
-            foreach (var linkSection in links.Nodes)
+            foreach (var link in links.Nodes)
             {
-                var section = linkSection;
                 index++;
-                section.Key = index.ToString().PadLeft(filler, '0');
+                link.Key = index.ToString().PadLeft(filler, '0');
             }
 
             FixParents(instances);
@@ -233,9 +229,9 @@ namespace Zalnovel.Tools.ALDADEX
 
             foreach (var instance in instances.Nodes)
             {
-                var c = root + Path.DirectorySeparatorChar + @"Templates" + Path.DirectorySeparatorChar +
-                        instance.KeyValue + ".utx";
-                if (File.Exists(c))
+                var templateFile = root + Path.DirectorySeparatorChar + @"Templates" + Path.DirectorySeparatorChar +
+                                   instance.KeyValue + ".utx";
+                if (File.Exists(templateFile))
                 {
                     processList.Add(instance);
                 }
@@ -266,66 +262,61 @@ namespace Zalnovel.Tools.ALDADEX
                 if (properties == null) properties = template.AddNode("Properties");
                 foreach (var node in instance.Nodes)
                 {
-                    var n = node;
-                    var v = properties.QueryNode(n.Key);
-                    if (v == null)
+                    var property = properties.QueryNode(node.Key);
+                    if (property == null)
                     {
                         Console.WriteLine(@"[WARNING] Template {0} does not have property {1}!", instance.KeyValue,
-                            n.Key);
-                    } else v.KeyValue = n.KeyValue;
+                            node.Key);
+                    } else property.KeyValue = node.KeyValue;
                 }
 
                 foreach (var node in properties.Nodes)
                 {
-                    var n = node;
-                    remap.Add(n.Key, n.KeyValue);
+                    remap.Add(node.Key, node.KeyValue);
                 }
 
                 // Заменяем имена на новые
-                var instances1 = template.QueryNode("Instances");
-                if (instances1 == null)
+                var templateInstances = template.QueryNode("Instances");
+                if (templateInstances == null)
                 {
                     Console.WriteLine(@"[ERROR] Could not find Instances section in scheme template {0}!", instance.KeyValue + ".utx");
                     return;
                 }
-                Refactor.UpdateProcedureBody(instances1, remap);
-                var links1 = template.QueryNode("Links");
-                if (links1 == null)
+                Refactor.UpdateProcedureBody(templateInstances, remap);
+                var templateLinks = template.QueryNode("Links");
+                if (templateLinks == null)
                 {
                     Console.WriteLine(@"[ERROR] Could not find Links section in scheme template {0}!", instance.KeyValue + ".utx");
                     return;
                 }
-                Refactor.UpdateProcedureBody(links1, remap);
+                Refactor.UpdateProcedureBody(templateLinks, remap);
 
                 instances.RemoveNode(instance);
                 // Заменяем имена ссылок
-                foreach (var link in links1.Nodes)
+                foreach (var link in templateLinks.Nodes)
                 {
-                    var l1 = link;
-
-                    var from = l1.QueryNode("From");
-                    var to = l1.QueryNode("To");
+                    var from = link.QueryNode("From");
+                    var to = link.QueryNode("To");
 
                     if (from != null)
                     {
                         // Template-internal instance names are prefixed with the outer instance
                         // name.
-                        if (instances1.QueryNode(from.KeyValue) != null) from.KeyValue = instance.Key + "." + from.KeyValue;
+                        if (templateInstances.QueryNode(from.KeyValue) != null) from.KeyValue = instance.Key + "." + from.KeyValue;
                     }
                     if (to != null)
-                        if (instances1.QueryNode(to.KeyValue) != null) to.KeyValue = instance.Key + "." + to.KeyValue;
+                        if (templateInstances.QueryNode(to.KeyValue) != null) to.KeyValue = instance.Key + "." + to.KeyValue;
 
-                    l1.Key = instance.KeyValue + "_" + instance.Key + "_" + (links.Nodes.Count + 1);
+                    link.Key = instance.KeyValue + "_" + instance.Key + "_" + (links.Nodes.Count + 1);
 
-                    links.AddChildren(l1);
+                    links.AddChildren(link);
                 }
 
-                foreach (var ins in instances1.Nodes)
+                foreach (var inner in templateInstances.Nodes)
                 {
-                    var l1 = ins;
-                    l1.Key = instance.Key + "." + l1.Key;
+                    inner.Key = instance.Key + "." + inner.Key;
 
-                    instances.AddChildren(l1);
+                    instances.AddChildren(inner);
                 }
 
             }
