@@ -218,41 +218,41 @@ namespace Zalnovel.Tools.ALDADEX
 
         private static void CalculateHandlerTypes(MetaTextLine l, MetaTextLine machine)
         {
-            foreach (var ha in l.Nodes)
+            foreach (var handler in l.Nodes)
             {
                 // Type flags: bit 1 start, 2 verify/receive, 4 send, 8 raise, 0x10 store, 0x20
                 // set, 0x40 target/no-activators, 0x80 reads ?event.
-                var xi = string.IsNullOrEmpty(ha.KeyValue) || ha.KeyValue == "1" ? 1 : 0; // start flag
-                var verify = ha.QueryNode("Verify");
-                if (verify != null || ha.QueryNode("Receive") != null) xi |= 0x00002; // hasVerify flag
-                if (ha.QueryNode("Send") != null)
+                var handlerType = string.IsNullOrEmpty(handler.KeyValue) || handler.KeyValue == "1" ? 1 : 0; // start flag
+                var verify = handler.QueryNode("Verify");
+                if (verify != null || handler.QueryNode("Receive") != null) handlerType |= 0x00002; // hasVerify flag
+                if (handler.QueryNode("Send") != null)
                 {
-                    xi |= 0x00004; // hasSend
+                    handlerType |= 0x00004; // hasSend
                 }
-                if (ha.QueryNode("Raise") != null) xi |= 0x00008; // hasRaise
-                if (ha.QueryNode("Store") != null) xi |= 0x00010; // hasStore;
-                if (ha.QueryNode("Set") != null) xi |= 0x00020; // hasSet;
-                if (DetectEventVariable(ha)) xi |= 0x00080; // hasEventRead;
+                if (handler.QueryNode("Raise") != null) handlerType |= 0x00008; // hasRaise
+                if (handler.QueryNode("Store") != null) handlerType |= 0x00010; // hasStore;
+                if (handler.QueryNode("Set") != null) handlerType |= 0x00020; // hasSet;
+                if (DetectEventVariable(handler)) handlerType |= 0x00080; // hasEventRead;
 
                 // Only a plain Send handler (possibly start) is checked for a fixed target; any
                 // other flag makes this block skip.
-                if (xi == 0x00004 || xi == 0x00005)
+                if (handlerType == 0x00004 || handlerType == 0x00005)
                 {
-                    var target = ha.QueryNode("Send").KeyValue;
+                    var target = handler.QueryNode("Send").KeyValue;
                     if (!string.IsNullOrEmpty(target) && !target.Contains(","))
                     {
-                        xi |= 0x00040; // hasTarget;
+                        handlerType |= 0x00040; // hasTarget;
                     }
 
                     if (string.IsNullOrEmpty(target))
                     {
                         // Ищем Receive
-                        if (ha.QueryNode("Send").QueryNode("Receive") == null)
+                        if (handler.QueryNode("Send").QueryNode("Receive") == null)
                         {
                             // A Send with no target of its own counts as having one only when none
                             // of its step targets holds a comma.
                             var hasFullTargetInRaiseSection = true;
-                            foreach (var v in ha.QueryNode("Send").Nodes)
+                            foreach (var v in handler.QueryNode("Send").Nodes)
                             {
                                 if (v.KeyValue.Contains(","))
                                 {
@@ -262,14 +262,14 @@ namespace Zalnovel.Tools.ALDADEX
                             }
                             if (hasFullTargetInRaiseSection)
                             {
-                                xi |= 0x00040; // hasTarget;
-                                xi |= 0x00008; // It hasRaise
+                                handlerType |= 0x00040; // hasTarget;
+                                handlerType |= 0x00008; // It hasRaise
                             }
                         }
                     }
                 }
 
-                switch (xi)
+                switch (handlerType)
                 {
                     // These values are Verify handlers with at most start, Store and Set bits;
                     // only they can drop activator checks.
@@ -281,15 +281,15 @@ namespace Zalnovel.Tools.ALDADEX
                     case 0x00023:
                     case 0x00032:
                     case 0x00033:
-                        if (CheckOptimizedVerify(ha, verify, machine))
+                        if (CheckOptimizedVerify(handler, verify, machine))
                         {
-                            xi |= 0x00040; // No Activators
+                            handlerType |= 0x00040; // No Activators
                         }
                         break;
                 }
                 // The flag word replaces the handler's value, so this must be the last pass that
                 // reads KeyValue "1" as the start marker.
-                ha.KeyValue = xi.ToString();
+                handler.KeyValue = handlerType.ToString();
             }
         }
 
@@ -577,27 +577,26 @@ namespace Zalnovel.Tools.ALDADEX
                 {
                     if (h.Key != "Default" && h.KeyValue != "-")
                     {
-                        var handler = h.QueryNode("Set");
-                        if (handler != null)
+                        var set = h.QueryNode("Set");
+                        if (set != null)
                         {
                             var store = h.QueryNode("Store");
                             var toDelete = new List<MetaTextLine>();
-                            foreach (var handlerf in handler.Nodes)
+                            foreach (var assignment in set.Nodes)
                             {
-                                if (handlerf.KeyValue.StartsWith(@"?activator.")) toDelete.Add(handlerf);
+                                if (assignment.KeyValue.StartsWith(@"?activator.")) toDelete.Add(assignment);
                             }
                             if (toDelete.Count > 0)
                             {
                                 if (store == null) store = h.AddNode("Store");
-                                foreach (var d in toDelete)
+                                foreach (var assignment in toDelete)
                                 {
-                                    var f = d;
                                     // Substring(11) drops "?activator." so the store entry becomes
                                     // "field:<var>".
-                                    store.AddNode(f.KeyValue.Substring(11) + ":" + MakeVariableName(f.Key));
-                                    handler.RemoveNode(f);
+                                    store.AddNode(assignment.KeyValue.Substring(11) + ":" + MakeVariableName(assignment.Key));
+                                    set.RemoveNode(assignment);
                                 }
-                                if (handler.Nodes.Count == 0 && string.IsNullOrEmpty(handler.KeyValue)) h.RemoveNode(handler);
+                                if (set.Nodes.Count == 0 && string.IsNullOrEmpty(set.KeyValue)) h.RemoveNode(set);
                             }
                         }
                     }
@@ -610,26 +609,25 @@ namespace Zalnovel.Tools.ALDADEX
                 {
                     if (h.Key != "Default" && h.KeyValue != "-")
                     {
-                        var handler = h.QueryNode("Set");
-                        if (handler != null)
+                        var set = h.QueryNode("Set");
+                        if (set != null)
                         {
                             var store = h.QueryNode("Store");
                             var toDelete = new List<MetaTextLine>();
-                            foreach (var handlerf in handler.Nodes)
+                            foreach (var assignment in set.Nodes)
                             {
-                                if (handlerf.KeyValue.StartsWith(@"?event.")) toDelete.Add(handlerf);
+                                if (assignment.KeyValue.StartsWith(@"?event.")) toDelete.Add(assignment);
                             }
                             if (toDelete.Count > 0)
                             {
                                 if (store == null) store = h.AddNode("Store");
-                                foreach (var d in toDelete)
+                                foreach (var assignment in toDelete)
                                 {
-                                    var f = d;
                                     // Substring(7) drops "?event." for Receive sections.
-                                    store.AddNode(f.KeyValue.Substring(7) + ":" + MakeVariableName(f.Key));
-                                    handler.RemoveNode(f);
+                                    store.AddNode(assignment.KeyValue.Substring(7) + ":" + MakeVariableName(assignment.Key));
+                                    set.RemoveNode(assignment);
                                 }
-                                if (handler.Nodes.Count == 0 && string.IsNullOrEmpty(handler.KeyValue)) h.RemoveNode(handler);
+                                if (set.Nodes.Count == 0 && string.IsNullOrEmpty(set.KeyValue)) h.RemoveNode(set);
                             }
                         }
                     }
@@ -655,25 +653,24 @@ namespace Zalnovel.Tools.ALDADEX
 
         private static void ExpandStore(MetaTextLine section)
         {
-            var handler = section.QueryNode("Set");
-            if (handler != null)
+            var set = section.QueryNode("Set");
+            if (set != null)
             {
                 var store = section.QueryNode("Store");
                 var toDelete = new List<MetaTextLine>();
-                foreach (var handlerf in handler.Nodes)
+                foreach (var assignment in set.Nodes)
                 {
-                    if (handlerf.KeyValue.StartsWith(@"?activator.")) toDelete.Add(handlerf);
+                    if (assignment.KeyValue.StartsWith(@"?activator.")) toDelete.Add(assignment);
                 }
                 if (toDelete.Count > 0)
                 {
                     if (store == null) store = section.AddNode("Store");
-                    foreach (var d in toDelete)
+                    foreach (var assignment in toDelete)
                     {
-                        var f = d;
-                        store.AddNode(f.KeyValue.Substring(11) + ":" + MakeVariableName(f.Key));
-                        handler.RemoveNode(f);
+                        store.AddNode(assignment.KeyValue.Substring(11) + ":" + MakeVariableName(assignment.Key));
+                        set.RemoveNode(assignment);
                     }
-                    if (handler.Nodes.Count == 0 && string.IsNullOrEmpty(handler.KeyValue)) section.RemoveNode(handler);
+                    if (set.Nodes.Count == 0 && string.IsNullOrEmpty(set.KeyValue)) section.RemoveNode(set);
                 }
             }
         }
@@ -946,30 +943,30 @@ namespace Zalnovel.Tools.ALDADEX
             var send = line.QueryNode("Send");
             // Invoke is the async form; it is rewritten into a Send step followed by a generated
             // Receive.
-            var await = line.QueryNode("Invoke");
+            var invoke = line.QueryNode("Invoke");
 
-            if (await != null)
+            if (invoke != null)
             {
-                var result = await.QueryNode("Await");
+                var await = invoke.QueryNode("Await");
 
-                var send2 = await.QueryNode("Send");
-                var raise2 = await.QueryNode("Raise");
-                var invoke2 = await.QueryNode("Invoke");
-                var set2 = await.QueryNode("Set");
-                var select = await.QueryNode("Select");
+                var send2 = invoke.QueryNode("Send");
+                var raise2 = invoke.QueryNode("Raise");
+                var invoke2 = invoke.QueryNode("Invoke");
+                var set2 = invoke.QueryNode("Set");
+                var select = invoke.QueryNode("Select");
 
                 // Reactions nested in Invoke are detached first; they are re-added inside the
                 // generated Receive.
-                if (send2 != null) await.RemoveNode(send2);
-                if (raise2 != null) await.RemoveNode(raise2);
-                if (result != null) await.RemoveNode(result);
-                if (invoke2 != null) await.RemoveNode(invoke2);
-                if (set2 != null) await.RemoveNode(set2);
-                if (select != null) await.RemoveNode(select);
+                if (send2 != null) invoke.RemoveNode(send2);
+                if (raise2 != null) invoke.RemoveNode(raise2);
+                if (await != null) invoke.RemoveNode(await);
+                if (invoke2 != null) invoke.RemoveNode(invoke2);
+                if (set2 != null) invoke.RemoveNode(set2);
+                if (select != null) invoke.RemoveNode(select);
 
                 // An Invoke with nothing left to send is skipped, and its children are not
                 // visited.
-                if (await.Nodes.Count == 0) return;
+                if (invoke.Nodes.Count == 0) return;
 
                 if (send != null)
                 {
@@ -987,23 +984,23 @@ namespace Zalnovel.Tools.ALDADEX
                         send.KeyValue = "";
                     }
 
-                    line.RemoveNode(await);
-                    await.Key = Refactor.QueryNextSectionIndex(send);
-                    send.AddChildren(await);
+                    line.RemoveNode(invoke);
+                    invoke.Key = Refactor.QueryNextSectionIndex(send);
+                    send.AddChildren(invoke);
                 }
                 else
                 {
-                    send = await;
+                    send = invoke;
                     send.Key = "Send";
                 }
 
                 // Восстанавливаем узел Receive заново
-                var activator = await.Nodes[0].Key;
+                var activator = invoke.Nodes[0].Key;
                 // The awaited reply defaults to the invoked activator name plus "Answer", matching
                 // the first invoked value; an explicit Await overrides it.
-                var receiveAnswer = activator + "Answer : " + await.Nodes[0].KeyValue;
+                var receiveAnswer = activator + "Answer : " + invoke.Nodes[0].KeyValue;
 
-                if (result != null) receiveAnswer = result.KeyValue;
+                if (await != null) receiveAnswer = await.KeyValue;
 
                 if (string.IsNullOrEmpty(receiveAnswer))
                 {
@@ -1017,7 +1014,7 @@ namespace Zalnovel.Tools.ALDADEX
                     // section per selection is created, numbered from 1.
                     var section = receive.AddChildren("01", "*");
                     var answer = new MetaTextLine(0, receiveAnswer);
-                    if (result != null) answer.AddRange(result.Nodes);
+                    if (await != null) answer.AddRange(await.Nodes);
                     section.AddChildren(answer);
                     if (send2 != null) section.AddChildren(send2);
                     if (raise2 != null) section.AddChildren(raise2);
@@ -1031,9 +1028,9 @@ namespace Zalnovel.Tools.ALDADEX
                     {
                         var section = receive.AddChildren(sectionIndex.ToString(), "*");
                         var answer = new MetaTextLine(0, receiveAnswer);
-                        if (result != null)
+                        if (await != null)
                         {
-                            answer.AddRange(result.Nodes);
+                            answer.AddRange(await.Nodes);
                         }
                         answer.AddChildren(select.KeyValue, selection.Key);
                         section.AddChildren(answer);
@@ -1152,20 +1149,19 @@ namespace Zalnovel.Tools.ALDADEX
                 if (node.Key == "On")
                 {
                     var activator = node.KeyValue.Trim();
-                    var activatorName = activator;
                     FCounter++;
                     // Each On block becomes a numbered wildcard section; FCounter supplies the
                     // number.
                     var newRcv = new MetaTextLine(0, FCounter + " : *");
-                    var section = newRcv.AddNode(activatorName);
-                    foreach (var nnode in node.Nodes)
+                    var section = newRcv.AddNode(activator);
+                    foreach (var child in node.Nodes)
                     {
                         // Reactions go to the section itself; anything else is treated as a check
                         // on the activator.
-                        if (nnode.Key == "Send" || nnode.Key == "Raise" || nnode.Key == "Set" || nnode.Key == "Invoke")
-                            newRcv.AddChildren(nnode);
+                        if (child.Key == "Send" || child.Key == "Raise" || child.Key == "Set" || child.Key == "Invoke")
+                            newRcv.AddChildren(child);
                         else
-                            section.AddChildren(nnode);
+                            section.AddChildren(child);
                     }
 
                     node.Clear();
@@ -1186,16 +1182,15 @@ namespace Zalnovel.Tools.ALDADEX
                 {
                     // Handles the "On X" single-line form: Substring(2) drops "On".
                     var activator = node.Value.Trim().Substring(2).Trim();
-                    var activatorName = activator;
                     FCounter++;
                     var newRcv = new MetaTextLine(0, FCounter + " : *");
-                    var section = newRcv.AddNode(activatorName);
-                    foreach (var nnode in node.Nodes)
+                    var section = newRcv.AddNode(activator);
+                    foreach (var child in node.Nodes)
                     {
-                        if (nnode.Key == "Send" || nnode.Key == "Raise" || nnode.Key == "Set" || nnode.Key == "Invoke")
-                            newRcv.AddChildren(nnode);
+                        if (child.Key == "Send" || child.Key == "Raise" || child.Key == "Set" || child.Key == "Invoke")
+                            newRcv.AddChildren(child);
                         else
-                            section.AddChildren(nnode);
+                            section.AddChildren(child);
                     }
 
                     node.Clear();
@@ -1484,15 +1479,15 @@ namespace Zalnovel.Tools.ALDADEX
                     equal = true;
                 }
 
-                foreach (var ot2 in t2.Nodes)
+                foreach (var other in t2.Nodes)
                 {
                     // A ".Default" transition covers every key with its prefix; such overlap
                     // blocks merging.
                     if (transition.Key.EndsWith(@".Default") &&
-                        ot2.Key.StartsWith(transition.Key.Substring(0, transition.Key.Length - 8))) return false;
+                        other.Key.StartsWith(transition.Key.Substring(0, transition.Key.Length - 8))) return false;
 
-                    if (ot2.Key.EndsWith(@".Default") &&
-                        transition.Key.StartsWith(ot2.Key.Substring(0, ot2.Key.Length - 8))) return false;
+                    if (other.Key.EndsWith(@".Default") &&
+                        transition.Key.StartsWith(other.Key.Substring(0, other.Key.Length - 8))) return false;
                 }
             }
 
@@ -1514,16 +1509,14 @@ namespace Zalnovel.Tools.ALDADEX
                 // source route a key to two handlers.
                 foreach (var transition in state.QueryNode("Transitions").Nodes)
                 {
-                    var v2 = transition;
-                    if (v2.KeyValue == s1.Key) operations1.Add(v2);
-                    else if (v2.KeyValue == s2.Key) operations2.Add(v2);
+                    if (transition.KeyValue == s1.Key) operations1.Add(transition);
+                    else if (transition.KeyValue == s2.Key) operations2.Add(transition);
                 }
             }
 
             foreach (var transition in operations1)
             {
-                var v2 = transition;
-                if (FindConflict(operations2, v2)) return false;
+                if (FindConflict(operations2, transition)) return false;
             }
 
             return true;
@@ -1793,8 +1786,7 @@ namespace Zalnovel.Tools.ALDADEX
                 if (h.Key == "<root>") continue;
                 foreach (var handler in h.Nodes)
                 {
-                    var zp = MergeVerifySections(handler);
-                    if (zp) countOpts++;
+                    if (MergeVerifySections(handler)) countOpts++;
                 }
             }
 
@@ -1816,7 +1808,7 @@ namespace Zalnovel.Tools.ALDADEX
             var states = machine.QueryNode("States");
             if (states != null)
             {
-                foreach (var kk in HandlersToDelete)
+                foreach (var deleted in HandlersToDelete)
                 {
                     foreach (var state in states.Nodes)
                     {
@@ -1829,7 +1821,7 @@ namespace Zalnovel.Tools.ALDADEX
                                 {
                                     // Handler references to handlers marked for deletion are
                                     // dropped from transitions.
-                                    if (h.KeyValue == kk)
+                                    if (h.KeyValue == deleted)
                                     {
                                         transition.RemoveNode("Handler");
                                     }
@@ -1846,8 +1838,7 @@ namespace Zalnovel.Tools.ALDADEX
                 if (h.Key == @"<root>") continue;
                 foreach (var handler in h.Nodes)
                 {
-                    var xm = TryMergeVerifySections(handler);
-                    if (xm) countOpts++;
+                    if (TryMergeVerifySections(handler)) countOpts++;
                 }
             }
 
@@ -1967,10 +1958,10 @@ namespace Zalnovel.Tools.ALDADEX
             return true;
         }
 
-        private static IEnumerable<MetaTextLine> DisjoinReceiveFromHandler(MetaTextLine handler, MetaTextLine v,
+        private static IEnumerable<MetaTextLine> DisjoinReceiveFromHandler(MetaTextLine handler, MetaTextLine mergedReceive,
             MetaTextLine machine)
         {
-            var tuple = new List<MetaTextLine>();
+            var result = new List<MetaTextLine>();
             // Создаем обработчик Hlr1
             var h1 = handler.Clone();
             h1.Key = "Hlr" + FGeneratedHandlersCount;
@@ -1988,21 +1979,20 @@ namespace Zalnovel.Tools.ALDADEX
             var h2 = new MetaTextLine(0, @"H : 2");
             h2.Key = "Hlr" + FGeneratedHandlersCount;
             FGeneratedHandlersCount++;
-            h2.AddChildren(v);
+            h2.AddChildren(mergedReceive);
 
             // Определяем список активаторов для данного обработчика
             var flags = new HashSet<string>();
-            foreach (var node in v.Nodes)
+            foreach (var node in mergedReceive.Nodes)
             {
-                var section = node;
-                foreach (var flag in FindActivatorsInSection(section)) flags.Add(flag);
+                foreach (var flag in FindActivatorsInSection(node)) flags.Add(flag);
             }
 
             MakeChainInMachine(machine, handler.Key, h1.Key, h2.Key, flags);
 
-            tuple.Add(h1);
-            tuple.Add(h2);
-            return tuple;
+            result.Add(h1);
+            result.Add(h2);
+            return result;
         }
 
         private static MetaTextLine CanReceiveBeDisjoined(MetaTextLine h)
@@ -2057,9 +2047,8 @@ namespace Zalnovel.Tools.ALDADEX
         {
             var defaultSections = new List<MetaTextLine>();
 
-            foreach (var c in unified.Nodes)
+            foreach (var section in unified.Nodes)
             {
-                var section = c;
                 var activators = FindActivatorsInSection(section);
                 foreach (var f in activators)
                     if (f.EndsWith(".Default"))
@@ -2069,16 +2058,14 @@ namespace Zalnovel.Tools.ALDADEX
                     }
             }
 
-            foreach (var c in defaultSections)
+            foreach (var section in defaultSections)
             {
-                var section = c;
                 unified.RemoveNode(section.Key);
                 section.Parent = null;
             }
 
-            foreach (var i in defaultSections)
+            foreach (var section in defaultSections)
             {
-                var section = i;
                 section.Key = Refactor.QueryNextSectionIndex(unified);
                 unified.AddChildren(section);
             }
@@ -2160,7 +2147,7 @@ namespace Zalnovel.Tools.ALDADEX
 
         private static List<MetaTextLine> MakeChainFromHandler(MetaTextLine handler, MetaTextLine machine)
         {
-            var tuple = new List<MetaTextLine>();
+            var result = new List<MetaTextLine>();
             // Создаем обработчик Hlr1
             var h1 = handler.Clone();
             h1.Key = "Hlr" + FGeneratedHandlersCount;
@@ -2220,9 +2207,9 @@ namespace Zalnovel.Tools.ALDADEX
                 }
                 else h1.QueryNode("Verify").Nodes[1].AddChildren("Raise", "").AddChildren("Kernel.Shift", "1");
             }
-            tuple.Add(h1);
-            tuple.Add(h2);
-            return tuple;
+            result.Add(h1);
+            result.Add(h2);
+            return result;
         }
 
         private static bool FindLink(string handler, MetaTextLine machine, out MetaTextLine state,
@@ -2415,52 +2402,50 @@ namespace Zalnovel.Tools.ALDADEX
 
         private static List<MetaTextLine> TryMergeConditionSections(MetaTextLine section1, MetaTextLine section2)
         {
-            var cc = new List<MetaTextLine>();
+            var conditions = new List<MetaTextLine>();
 
-            foreach (var f in section1.Nodes)
+            foreach (var condition in section1.Nodes)
             {
-                var j = f;
-                if (!H.IsKeyword(j.Key)) cc.Add(j);
+                if (!H.IsKeyword(condition.Key)) conditions.Add(condition);
             }
 
-            foreach (var f in section2.Nodes)
+            foreach (var condition in section2.Nodes)
             {
-                var j = f;
-                if (!H.IsKeyword(j.Key))
+                if (!H.IsKeyword(condition.Key))
                 {
-                    if (DetectConflict(cc, j)) return null;
-                    cc.Add(f);
+                    if (DetectConflict(conditions, condition)) return null;
+                    conditions.Add(condition);
                 }
             }
 
-            var defaults = FindDefaultMessage(cc);
+            var defaults = FindDefaultMessage(conditions);
             foreach (var v in defaults)
             {
                 // A ".Default" condition absorbs checks of the same prefix and generation; the
                 // Default check itself remains.
-                cc = ReduceCondition(cc, v.Key, v.KeyValue);
+                conditions = ReduceCondition(conditions, v.Key, v.KeyValue);
             }
 
-            return cc;
+            return conditions;
         }
 
-        private static List<MetaTextLine> ReduceCondition(List<MetaTextLine> conditions, string burner, string gen)
+        private static List<MetaTextLine> ReduceCondition(List<MetaTextLine> conditions, string prefix, string gen)
         {
-            var remotes = new List<MetaTextLine>();
-            burner = burner.Replace(@".Default", ".");
+            var remaining = new List<MetaTextLine>();
+            prefix = prefix.Replace(@".Default", ".");
             foreach (var l in conditions)
             {
-                if (!l.Key.StartsWith(burner) || l.KeyValue != gen || l.Key == burner + "Default")
-                    remotes.Add(l);
+                if (!l.Key.StartsWith(prefix) || l.KeyValue != gen || l.Key == prefix + "Default")
+                    remaining.Add(l);
             }
-            return remotes;
+            return remaining;
         }
 
         private static List<MetaTextLine> FindDefaultMessage(List<MetaTextLine> conditions)
         {
-            var o = new List<MetaTextLine>();
-            foreach (var l in conditions) if (l.Key.EndsWith(@".Default") && l.Nodes.Count == 0) o.Add(l);
-            return o;
+            var result = new List<MetaTextLine>();
+            foreach (var l in conditions) if (l.Key.EndsWith(@".Default") && l.Nodes.Count == 0) result.Add(l);
+            return result;
         }
 
         private static bool DetectConflict(List<MetaTextLine> included, MetaTextLine l)
@@ -2501,36 +2486,36 @@ namespace Zalnovel.Tools.ALDADEX
                 if (value.Length >= ix + 9 &&
                     value.Substring(ix + 2, 7) == ".Length")
                 {
-                    var fx = value.Substring(ix, 2);
-                    value = value.Replace(fx + ".Length", @"<sizeof:" + fx + @">");
+                    var register = value.Substring(ix, 2);
+                    value = value.Replace(register + ".Length", @"<sizeof:" + register + @">");
                     line.KeyValue = value;
                 }
             }
 
-            foreach (var ddx in line.Nodes) FixLengthOnRegister(ddx);
+            foreach (var node in line.Nodes) FixLengthOnRegister(node);
         }
 
-        private static void DetectRedundantHandlers(MetaTextLine d)
+        private static void DetectRedundantHandlers(MetaTextLine handler)
         {
             // Если у нас нет кода
-            if (d.Nodes.Count == 0)
+            if (handler.Nodes.Count == 0)
             {
-                HandlersToDelete.Add(d.Key);
+                HandlersToDelete.Add(handler.Key);
                 return;
             }
-            var v = d.QueryNode("Verify");
-            if (v == null) return;
-            if (v.Key == "Verify")
+            var verify = handler.QueryNode("Verify");
+            if (verify == null) return;
+            if (verify.Key == "Verify")
             {
-                if (v.Nodes.Count != 1) return;
-                var section = v.Nodes[0];
+                if (verify.Nodes.Count != 1) return;
+                var section = verify.Nodes[0];
                 if (section.Nodes.Count != 1) return;
                 var word = section.Nodes[0];
                 if (word.Nodes.Count != 0) return;
                 if (H.IsKeyword(word.Key)) return;
                 // A handler whose only Verify section holds one plain check and no reactions does
                 // nothing and is deleted.
-                HandlersToDelete.Add(v.Parent.Key);
+                HandlersToDelete.Add(verify.Parent.Key);
             }
         }
 
@@ -2600,26 +2585,26 @@ namespace Zalnovel.Tools.ALDADEX
         {
             if (h.Nodes.Count != 1) return false;
             if (h.Nodes[0].Key != "Verify") return false;
-            var d = h.Nodes[0].QueryNode("Default");
-            if (d == null) return false;
+            var defaultSection = h.Nodes[0].QueryNode("Default");
+            if (defaultSection == null) return false;
             var remove = new List<MetaTextLine>();
             foreach (var node in h.Nodes[0].Nodes)
             {
                 if (node.KeyValue == "-") return false;
                 if (node.Key == "Default") continue;
-                if (CompareReaction(node, d))
+                if (CompareReaction(node, defaultSection))
                 {
                     remove.Add(node);
                 }
             }
             var countOpts = 0;
-            foreach (var ro in remove)
+            foreach (var section in remove)
             {
                 // A section equal to Default is removed only when no later section checks the same
                 // activators.
-                if (IsLastSection(h.Nodes[0].Nodes, ro))
+                if (IsLastSection(h.Nodes[0].Nodes, section))
                 {
-                    h.Nodes[0].RemoveNode(ro);
+                    h.Nodes[0].RemoveNode(section);
                     countOpts++;
                 }
             }
@@ -2635,9 +2620,9 @@ namespace Zalnovel.Tools.ALDADEX
             var activators = FindActivatorsInSection(l);
             while (ix < last)
             {
-                var aq = FindActivatorsInSection(list[ix]);
+                var otherActivators = FindActivatorsInSection(list[ix]);
 
-                if (aq.Intersect(activators).Any()) return false;
+                if (otherActivators.Intersect(activators).Any()) return false;
 
                 ix++;
             }
@@ -2647,25 +2632,22 @@ namespace Zalnovel.Tools.ALDADEX
         private static bool CompareReaction(MetaTextLine section1, MetaTextLine dfltSection)
         {
             var srcSeg = new List<MetaTextLine>();
-            foreach (var f in section1.Nodes)
+            foreach (var node in section1.Nodes)
             {
-                var mm1 = f;
-                srcSeg.Add(mm1);
+                srcSeg.Add(node);
             }
 
-            foreach (var zz2 in dfltSection.Nodes)
+            foreach (var expected in dfltSection.Nodes)
             {
-                var mm1 = zz2;
-                var aa1 = section1.QueryNode(mm1.Key);
-                if (aa1 == null) return false;
-                if (!MetaTextLine.IsEqual(aa1, mm1)) return false;
-                srcSeg.Remove(aa1);
+                var actual = section1.QueryNode(expected.Key);
+                if (actual == null) return false;
+                if (!MetaTextLine.IsEqual(actual, expected)) return false;
+                srcSeg.Remove(actual);
             }
 
             foreach (var n in srcSeg)
             {
-                var mm1 = n;
-                if (H.IsKeyword(mm1.Key)) return false;
+                if (H.IsKeyword(n.Key)) return false;
             }
             return true;
         }
@@ -2689,9 +2671,9 @@ namespace Zalnovel.Tools.ALDADEX
                 var c = 0;
                 if (store != null)
                 {
-                    foreach (var bbb in store.Nodes)
+                    foreach (var stored in store.Nodes)
                     {
-                        toStore.Add(bbb.Key, MakeVariableName(bbb.KeyValue));
+                        toStore.Add(stored.Key, MakeVariableName(stored.KeyValue));
                     }
                     c = store.Nodes.Count;
                 }
@@ -2701,10 +2683,10 @@ namespace Zalnovel.Tools.ALDADEX
                 if (toStore.Count > c)
                 {
                     if (store == null) store = node.AddNode("Store");
-                    foreach (var ddf in toStore)
+                    foreach (var pair in toStore)
                     {
-                        if (store.QueryNode(ddf.Key) == null)
-                            store.AddChildren(ddf.Key, ddf.Value);
+                        if (store.QueryNode(pair.Key) == null)
+                            store.AddChildren(pair.Key, pair.Value);
                     }
                 }
 
@@ -2728,9 +2710,9 @@ namespace Zalnovel.Tools.ALDADEX
             var c = 0;
             if (store != null)
             {
-                foreach (var bbb in store.Nodes)
+                foreach (var stored in store.Nodes)
                 {
-                    toStore.Add(bbb.Key, bbb.KeyValue);
+                    toStore.Add(stored.Key, stored.KeyValue);
                 }
                 c = store.Nodes.Count;
             }
@@ -2742,11 +2724,11 @@ namespace Zalnovel.Tools.ALDADEX
                 {
                     store = l.AddNode("Store");
                 }
-                foreach (var ddf in toStore)
+                foreach (var pair in toStore)
                 {
-                    if (store.QueryNode(ddf.Key) == null)
+                    if (store.QueryNode(pair.Key) == null)
                     {
-                        store.AddChildren(ddf.Key, MakeVariableName(ddf.Value));
+                        store.AddChildren(pair.Key, MakeVariableName(pair.Value));
                     }
                 }
             }
@@ -2811,18 +2793,18 @@ namespace Zalnovel.Tools.ALDADEX
                 newval = "";
                 return false;
             }
-            foreach (var xx in store.Nodes)
+            foreach (var stored in store.Nodes)
             {
-                if (expr.Trim() == @"?activator." + xx.Key)
+                if (expr.Trim() == @"?activator." + stored.Key)
                 {
-                    newval = xx.KeyValue;
+                    newval = stored.KeyValue;
                     return true;
                 }
-                if (expr.Trim().StartsWith(@"?activator." + xx.Key + "."))
+                if (expr.Trim().StartsWith(@"?activator." + stored.Key + "."))
                 {
                     // "?activator.x.y" becomes the stored variable for x followed by ".y"; 11 is
                     // the length of "?activator.".
-                    newval = xx.KeyValue + expr.Trim().Substring(xx.Key.Length + 11);
+                    newval = stored.KeyValue + expr.Trim().Substring(stored.Key.Length + 11);
                     return true;
                 }
             }
@@ -2834,17 +2816,17 @@ namespace Zalnovel.Tools.ALDADEX
                 {
                     var key = expr.Substring(1, k - 1);
                     var instr = ParseInstructions(expr.Substring(k + 1, expr.Length - k - 2));
-                    var z = "<" + key + ":";
+                    var lambda = "<" + key + ":";
                     foreach (var f in instr)
                     {
-                        string ss;
-                        if (!TransformExpression(f, store, out ss)) ss = f;
-                        z += ss;
-                        z += ",";
+                        string transformed;
+                        if (!TransformExpression(f, store, out transformed)) transformed = f;
+                        lambda += transformed;
+                        lambda += ",";
                     }
-                    if (z.EndsWith(",")) z = z.Substring(0, z.Length - 1);
-                    z += ">";
-                    newval = z;
+                    if (lambda.EndsWith(",")) lambda = lambda.Substring(0, lambda.Length - 1);
+                    lambda += ">";
+                    newval = lambda;
                     return newval != expr;
                 }
             }
@@ -2882,8 +2864,7 @@ namespace Zalnovel.Tools.ALDADEX
                 var k = value.IndexOf(':');
                 if (k > 0)
                 {
-                    var expr = CompressLambda(tostore, depth, value, k);
-                    l.KeyValue = expr;
+                    l.KeyValue = CompressLambda(tostore, depth, value, k);
                 }
             }
 
@@ -2897,7 +2878,7 @@ namespace Zalnovel.Tools.ALDADEX
         {
             var key = expression.Substring(1, k - 1);
             var instr = ParseInstructions(expression.Substring(k + 1, expression.Length - k - 2));
-            var z = "<" + key + ":";
+            var lambda = "<" + key + ":";
             foreach (var f in instr)
             {
                 if (f.StartsWith(@"?activator."))
@@ -2915,11 +2896,11 @@ namespace Zalnovel.Tools.ALDADEX
                         if (tostore.ContainsKey(val))
                         {
                             store = tostore[val];
-                            z += store;
+                            lambda += store;
                         }
-                        else z += f;
+                        else lambda += f;
                     }
-                    else z += f;
+                    else lambda += f;
                 }
                 else
                 {
@@ -2928,16 +2909,16 @@ namespace Zalnovel.Tools.ALDADEX
                         var m = f.IndexOf(':');
                         if (m > 0)
                         {
-                            z += CompressLambda(tostore, depth, f, m);
-                        } else z += f;
+                            lambda += CompressLambda(tostore, depth, f, m);
+                        } else lambda += f;
                     }
-                    else z += f;
+                    else lambda += f;
                 }
-                z += ",";
+                lambda += ",";
             }
-            if (z.EndsWith(",")) z = z.Substring(0, z.Length - 1);
-            z += ">";
-            return z;
+            if (lambda.EndsWith(",")) lambda = lambda.Substring(0, lambda.Length - 1);
+            lambda += ">";
+            return lambda;
         }
 
         private static void SimplifyVerifyHandlerWithDefault(MetaTextLine handler, MetaTextLine handlers,
