@@ -422,10 +422,10 @@ namespace Zalnovel.Tools.ALDADEX
 
         private static bool CanBeInlined(string p, MetaTextLine reaction)
         {
-            return !IsLocalVariableUsedIn2NdLevelBlock(reaction, p);
+            return !IsLocalVariableUsedInSecondLevelBlock(reaction, p);
         }
 
-        public static bool IsLocalVariableUsedIn2NdLevelBlock(MetaTextLine instr, string variable)
+        public static bool IsLocalVariableUsedInSecondLevelBlock(MetaTextLine instr, string variable)
         {
             var send = instr.QueryNode("Send") ?? instr.QueryNode("Raise");
             // With no Send or Raise, any Invoke block counts as a second-level use, forcing the
@@ -478,12 +478,12 @@ namespace Zalnovel.Tools.ALDADEX
         public static void LoadDsl(string root)
         {
             // Загружаем локальные файлы
-            var dsl1 = root + Path.DirectorySeparatorChar + "Templates";
+            var localDsl = root + Path.DirectorySeparatorChar + "Templates";
             // Local Templates are loaded before the shared ../../references/dsl folder, so local
             // templates are tried first in IsApplicable order.
-            if (Directory.Exists(dsl1))
+            if (Directory.Exists(localDsl))
             {
-                var files = Directory.GetFiles(dsl1, "*.dsl");
+                var files = Directory.GetFiles(localDsl, "*.dsl");
                 foreach (var file in files)
                 {
                     var dsl = DslTemplate.Load(file);
@@ -492,12 +492,12 @@ namespace Zalnovel.Tools.ALDADEX
             }
 
             // Загружаем файлы из каталога по умолчанию
-            var dsl2 = root + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." +
+            var defaultDsl = root + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." +
                        Path.DirectorySeparatorChar +
                        "references" + Path.DirectorySeparatorChar + "dsl";
-            if (Directory.Exists(dsl2))
+            if (Directory.Exists(defaultDsl))
             {
-                var files = Directory.GetFiles(dsl2, "*.dsl");
+                var files = Directory.GetFiles(defaultDsl, "*.dsl");
                 foreach (var file in files)
                 {
                     var dsl = DslTemplate.Load(file);
@@ -811,7 +811,7 @@ namespace Zalnovel.Tools.ALDADEX
                     foreach (var f in handler.Nodes)
                     {
                         if (f.Key == "Default") continue;
-                        var knFacts = new Dictionary<string, string>();
+                        var facts = new Dictionary<string, string>();
                         foreach (var item in f.Nodes)
                             if (!H.IsKeyword(item.Key))
                             {
@@ -819,11 +819,11 @@ namespace Zalnovel.Tools.ALDADEX
                                 // other checks add their constant fields as ?activator.field
                                 // facts.
                                 if (item.Key.StartsWith(@"?activator.")) continue;
-                                foreach (var item2 in item.Nodes)
+                                foreach (var field in item.Nodes)
                                 {
-                                    if (IsConstant(item2.KeyValue))
+                                    if (IsConstant(field.KeyValue))
                                     {
-                                        knFacts[@"?activator." + item2.Key] = item2.KeyValue;
+                                        facts[@"?activator." + field.Key] = field.KeyValue;
                                     }
                                 }
                             }
@@ -831,7 +831,7 @@ namespace Zalnovel.Tools.ALDADEX
                         {
                             if (H.IsKeyword(otherSection.Key))
                             {
-                                RemoveRedundandCalculationsInHandler(otherSection, knFacts);
+                                RemoveRedundandCalculationsInHandler(otherSection, facts);
                             }
                         }
                     }
@@ -840,21 +840,21 @@ namespace Zalnovel.Tools.ALDADEX
                     foreach (var f in handler.Nodes)
                     {
                         if (f.Key == "Default") continue;
-                        var knFacts = new Dictionary<string, string>();
+                        var facts = new Dictionary<string, string>();
                         // Facts learned in an enclosing Verify about the activator stay valid
                         // inside a Receive; event facts are replaced per section.
                         foreach (var pair in knownValues)
                         {
-                            if (pair.Key.StartsWith(@"?activator.")) knFacts.Add(pair.Key, pair.Value);
+                            if (pair.Key.StartsWith(@"?activator.")) facts.Add(pair.Key, pair.Value);
                         }
                         foreach (var item in f.Nodes)
                             if (!H.IsKeyword(item.Key))
                             {
-                                foreach (var item2 in item.Nodes)
+                                foreach (var field in item.Nodes)
                                 {
-                                    if (IsConstant(item2.KeyValue))
+                                    if (IsConstant(field.KeyValue))
                                     {
-                                        knFacts[@"?event." + item2.Key] = item2.KeyValue;
+                                        facts[@"?event." + field.Key] = field.KeyValue;
                                     }
                                 }
                             }
@@ -862,7 +862,7 @@ namespace Zalnovel.Tools.ALDADEX
                         {
                             if (H.IsKeyword(otherSection.Key))
                             {
-                                RemoveRedundandCalculationsInHandler(otherSection, knFacts);
+                                RemoveRedundandCalculationsInHandler(otherSection, facts);
                             }
                         }
                     }
@@ -892,9 +892,9 @@ namespace Zalnovel.Tools.ALDADEX
                 // Only a Verify with a single section can be flattened into its parent.
                 if (handlers.Nodes.Count != 1) return;
                 var section = handlers.Nodes[0];
-                foreach (var send in section.Nodes)
+                foreach (var child in section.Nodes)
                 {
-                    switch (send.Key)
+                    switch (child.Key)
                     {
                         case "Set":
                         case "Store":
@@ -904,14 +904,14 @@ namespace Zalnovel.Tools.ALDADEX
                     }
                     // Any non-reaction child with its own children means the section still holds
                     // real checks, so it stays.
-                    if (send.Nodes.Count > 0) return;
+                    if (child.Nodes.Count > 0) return;
                 }
-                var send1 = section.QueryNode("Raise") ?? section.QueryNode("Send");
-                if (send1 != null)
+                var reaction = section.QueryNode("Raise") ?? section.QueryNode("Send");
+                if (reaction != null)
                 {
                     // The section's reactions are moved into the handler and the Verify is
                     // dropped.
-                    handlers.Parent.AddOrMergeChildren(send1);
+                    handlers.Parent.AddOrMergeChildren(reaction);
                 }
 
                 var set = section.QueryNode("Set");
@@ -1258,10 +1258,10 @@ namespace Zalnovel.Tools.ALDADEX
         private static List<string> DetectPossibleTypes(MetaTextLine l)
         {
             var types = new List<string>();
-            var properties = l.QueryNode("Type");
-            if (properties != null)
+            var type = l.QueryNode("Type");
+            if (type != null)
             {
-                foreach (var tt in properties.Nodes) types.Add(tt.Key);
+                foreach (var node in type.Nodes) types.Add(node.Key);
             }
             return types;
         }
@@ -1345,12 +1345,12 @@ namespace Zalnovel.Tools.ALDADEX
                         continue;
                     }
 
-                    var hh = transition.QueryNode("Handler");
-                    if (hh == null)
+                    var transitionHandler = transition.QueryNode("Handler");
+                    if (transitionHandler == null)
                     {
                         continue;
                     }
-                    if (hh.KeyValue == handler.KeyValue) toRemove.Add(transition);
+                    if (transitionHandler.KeyValue == handler.KeyValue) toRemove.Add(transition);
                 }
                 transitions.RemoveNodes(toRemove);
             }
@@ -2536,19 +2536,19 @@ namespace Zalnovel.Tools.ALDADEX
                 {
                     if (transition.Key.EndsWith(@".Default"))
                     {
-                        var m = transition.QueryNode("Handler");
-                        if (m != null)
+                        var transitionHandler = transition.QueryNode("Handler");
+                        if (transitionHandler != null)
                         {
-                            if (m.KeyValue == handler.Key)
+                            if (transitionHandler.KeyValue == handler.Key)
                             {
                                 var flags = FilterActivators(activators, transition.Key);
                                 foreach (var flag in flags)
                                 {
                                     if (transitions.QueryNode(flag) == null)
                                     {
-                                        var t = new MetaTextLine(0, flag + " : " + transition.KeyValue);
-                                        t.AddChildren("Handler", m.KeyValue);
-                                        addonRecord.Add(t);
+                                        var link = new MetaTextLine(0, flag + " : " + transition.KeyValue);
+                                        link.AddChildren("Handler", transitionHandler.KeyValue);
+                                        addonRecord.Add(link);
                                     }
                                 }
                             }
@@ -3004,9 +3004,8 @@ namespace Zalnovel.Tools.ALDADEX
                     }
                 }
 
-                foreach (var ddt in toUpdate)
+                foreach (var transition in toUpdate)
                 {
-                    var transition = ddt;
                     var p = transition.KeyValue;
                     var storeState = @"@es" + FGeneratedHandlersCount;
                     FGeneratedHandlersCount++;
@@ -3021,12 +3020,11 @@ namespace Zalnovel.Tools.ALDADEX
                     transitions.AddChildren("Kernel.Shift", p);
 
                     var verifyHandler = GetVerifyReceiveSection(handlers, handler);
-                    var activatorsA = GetVerifyReceiveActivatorsSection(handler);
+                    var activators = GetVerifyReceiveActivatorsSection(handler);
 
-                    foreach (var activator in activatorsA)
+                    foreach (var activator in activators)
                     {
-                        var tt = transitions.AddChildren(activator, p);
-                        tt.AddChildren("Handler", verifyHandler);
+                        transitions.AddChildren(activator, p).AddChildren("Handler", verifyHandler);
                     }
                 }
             }
@@ -3175,9 +3173,8 @@ namespace Zalnovel.Tools.ALDADEX
                     }
                 }
 
-                foreach (var ddt in toUpdate)
+                foreach (var transition in toUpdate)
                 {
-                    var transition = ddt;
                     var p = transition.KeyValue;
                     var storeState = @"@es" + FGeneratedHandlersCount;
                     FGeneratedHandlersCount++;
@@ -3192,12 +3189,11 @@ namespace Zalnovel.Tools.ALDADEX
                     transitions.AddChildren("Kernel.Shift", p);
 
                     var verifyHandler = GetReceiveSection(handlers, handler);
-                    var activatorsA = GetReceiveActivatorsSection(handler);
+                    var activators = GetReceiveActivatorsSection(handler);
 
-                    foreach (var activator in activatorsA)
+                    foreach (var activator in activators)
                     {
-                        var tt = transitions.AddChildren(activator, p);
-                        tt.AddChildren("Handler", verifyHandler);
+                        transitions.AddChildren(activator, p).AddChildren("Handler", verifyHandler);
                     }
                 }
             }
@@ -3308,8 +3304,7 @@ namespace Zalnovel.Tools.ALDADEX
 
                                     foreach (var activator in activators)
                                     {
-                                        var tt = transitions2.AddChildren(activator, p);
-                                        tt.AddChildren("Handler", handlerVerify);
+                                        transitions2.AddChildren(activator, p).AddChildren("Handler", handlerVerify);
                                     }
 
                                     FixParents(handlers);
@@ -3330,31 +3325,31 @@ namespace Zalnovel.Tools.ALDADEX
 
         private static string GetFirstHandler(MetaTextLine handlers, MetaTextLine handler)
         {
-            var nh = handler.KeyValue != "1" ? handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "2") :
+            var newH = handler.KeyValue != "1" ? handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "2") :
              handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "1");
 
             FGeneratedHandlersCount++;
-            nh.AddRange(Extract1StSection(handler));
-            return nh.Key;
+            newH.AddRange(ExtractFirstSection(handler));
+            return newH.Key;
         }
 
         private static string GetSecondHandler(MetaTextLine handlers, MetaTextLine handler, out IEnumerable<string> activators)
         {
-            var oh = handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "2");
+            var newH = handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "2");
             FGeneratedHandlersCount++;
-            var activs = new HashSet<string>();
-            var rv = ExtractReceiveSection(handler);
-            oh.AddChildren(rv);
-            foreach (var node in rv.Nodes)
+            var found = new HashSet<string>();
+            var verify = ExtractReceiveSection(handler);
+            newH.AddChildren(verify);
+            foreach (var node in verify.Nodes)
             {
-                if (node.Key == "Default") activs.Add("Default");
-                else activs.UnionWith(FindActivatorsInSection(node));
+                if (node.Key == "Default") found.Add("Default");
+                else found.UnionWith(FindActivatorsInSection(node));
             }
-            activators = activs;
-            return oh.Key;
+            activators = found;
+            return newH.Key;
         }
 
-        private static List<MetaTextLine> Extract1StSection(MetaTextLine handler)
+        private static List<MetaTextLine> ExtractFirstSection(MetaTextLine handler)
         {
             var result = new List<MetaTextLine>();
             foreach (var node in handler.Nodes)
@@ -3520,7 +3515,7 @@ namespace Zalnovel.Tools.ALDADEX
             var newH = handler.KeyValue != "1" ? handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "2") :
                 handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "1");
             FGeneratedHandlersCount++;
-            var v = newH.AddNode("Verify");
+            var newVerify = newH.AddNode("Verify");
             var verify = handler.QueryNode("Verify");
             if (verify != null)
             {
@@ -3533,7 +3528,7 @@ namespace Zalnovel.Tools.ALDADEX
                         foreach (var node in cloned.Nodes)
                             if (!H.IsKeyword(node.Key) && node.Key != activator) toRemove.Add(node);
                         cloned.RemoveNodes(toRemove);
-                        v.AddChildren(cloned);
+                        newVerify.AddChildren(cloned);
                     }
                 }
             }
@@ -3547,17 +3542,16 @@ namespace Zalnovel.Tools.ALDADEX
             var newH = handler.KeyValue != "1" ? handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "2") :
                 handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "1");
             FGeneratedHandlersCount++;
-            var v = newH.AddNode("Verify");
+            var newVerify = newH.AddNode("Verify");
             var verify = handler.QueryNode("Verify");
             if (verify != null)
             {
-                foreach (var section2 in verify.Nodes)
+                foreach (var section in verify.Nodes)
                 {
-                    var sectionActivators = FindActivatorsInSection(section2);
+                    var sectionActivators = FindActivatorsInSection(section);
                     if (!IsIncluded(sectionActivators, remove))
                     {
-                        var cloned = section2.Clone();
-                        v.AddChildren(cloned);
+                        newVerify.AddChildren(section.Clone());
                     }
                 }
             }
@@ -3582,7 +3576,7 @@ namespace Zalnovel.Tools.ALDADEX
             var newH = handler.KeyValue != "1" ? handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "2") :
                 handlers.AddChildren("Hlr" + FGeneratedHandlersCount, "1");
             FGeneratedHandlersCount++;
-            var v = newH.AddNode("Verify");
+            var newVerify = newH.AddNode("Verify");
             var verify = handler.QueryNode("Verify");
             if (verify != null)
             {
@@ -3596,13 +3590,13 @@ namespace Zalnovel.Tools.ALDADEX
                         foreach (var node in cloned.Nodes)
                             if (!H.IsKeyword(node.Key) && node.Key != activator) toRemove.Add(node);
                         cloned.RemoveNodes(toRemove);
-                        v.AddChildren(cloned);
+                        newVerify.AddChildren(cloned);
                     }
                 }
                 // If no section matches, Default becomes the only section.
-                if (v.Nodes.Count == 0)
+                if (newVerify.Nodes.Count == 0)
                 {
-                    v.AddChildren(verify.QueryNode("Default"));
+                    newVerify.AddChildren(verify.QueryNode("Default"));
                 }
             }
             FNewHandlers.Add(activator, newH.Key);
@@ -3691,7 +3685,7 @@ namespace Zalnovel.Tools.ALDADEX
             var activators = new HashSet<string>();
             var toUpdate = new HashSet<string>();
 
-            var c = 0;
+            var totalCount = 0;
 
             foreach (var section in verify.Nodes)
             {
@@ -3705,24 +3699,24 @@ namespace Zalnovel.Tools.ALDADEX
 
                 var updates = new HashSet<string>();
 
-                var pp = 0;
+                var activatorCount = 0;
                 foreach (var node in section.Nodes)
                 {
                     if (!H.IsKeyword(node.Key))
                     {
                         if (node.Nodes.Count == 0 && !node.Key.EndsWith(@".Default")) updates.Add(node.Key);
                         activators.Add(node.Key);
-                        c++;
-                        pp++;
+                        totalCount++;
+                        activatorCount++;
                     }
                 }
-                if (pp == 1) toUpdate.UnionWith(updates);
+                if (activatorCount == 1) toUpdate.UnionWith(updates);
                 // Every non-Default section must check exactly one activator.
-                if (pp != 1) return new HashSet<string>();
+                if (activatorCount != 1) return new HashSet<string>();
             }
 
             if (activators.Count <= 1) return new HashSet<string>();
-            if (c <= 1) return new HashSet<string>();
+            if (totalCount <= 1) return new HashSet<string>();
             return toUpdate;
         }
 
@@ -3730,22 +3724,22 @@ namespace Zalnovel.Tools.ALDADEX
         {
             foreach (var injection in FInjections)
             {
-                var store = injection.Item2.QueryNode("Store");
+                var store = injection.Section.QueryNode("Store");
 
-                if (store == null) store = injection.Item2.AddNode("Store");
+                if (store == null) store = injection.Section.AddNode("Store");
 
-                var target = store.QueryNode(injection.Item1);
+                var target = store.QueryNode(injection.Field);
 
                 if (target == null)
                 {
-                    target = store.AddChildren(injection.Item1, "?ev" + injection.Item1);
+                    target = store.AddChildren(injection.Field, "?ev" + injection.Field);
                 }
 
-                var gen = target.KeyValue;
+                var variable = target.KeyValue;
 
                 // ?event.field reads are replaced by the variable stored in the enclosing Send
                 // section.
-                injection.Item3.Value = injection.Item3.Value.Replace("?event." + injection.Item1, gen);
+                injection.Line.Value = injection.Line.Value.Replace("?event." + injection.Field, variable);
                 FixParents(handlers);
             }
         }
@@ -3758,25 +3752,25 @@ namespace Zalnovel.Tools.ALDADEX
 
             while (ix >= 0)
             {
-                var key = ix + 7;
+                var end = ix + 7;
 
                 // The field name ends at the first separator.
-                while (key < data.Length &&
-                       data[key] != '.' &&
-                       data[key] != ' ' &&
-                       data[key] != '>' &&
-                       data[key] != ',' &&
-                       data[key] != ')' &&
-                       data[key] != '[') key++;
+                while (end < data.Length &&
+                       data[end] != '.' &&
+                       data[end] != ' ' &&
+                       data[end] != '>' &&
+                       data[end] != ',' &&
+                       data[end] != ')' &&
+                       data[end] != '[') end++;
 
-                var segname = data.Substring(ix + 7, key - ix - 7);
+                var field = data.Substring(ix + 7, end - ix - 7);
 
                 var send = FallBackToSend(l);
 
                 if (send != null)
                 {
-                    FInjections.Add(new InjectionType(segname, send, l));
-                    ix = data.IndexOf(@"?event.", key, StringComparison.Ordinal);
+                    FInjections.Add(new InjectionType(field, send, l));
+                    ix = data.IndexOf(@"?event.", end, StringComparison.Ordinal);
                 }
                 else
                 {
@@ -3834,17 +3828,17 @@ namespace Zalnovel.Tools.ALDADEX
         {
             // Применяем ко всем переменным
             var data = l.Key;
-            var newdt = UpdateVariable2(data);
-            if (newdt != data) l.Key = newdt;
+            var updated = ReplaceVariables(data);
+            if (updated != data) l.Key = updated;
             data = l.KeyValue;
-            newdt = UpdateVariable2(data);
-            if (newdt != data) l.KeyValue = newdt;
+            updated = ReplaceVariables(data);
+            if (updated != data) l.KeyValue = updated;
             if (l.Parent.Key == "Set")
             {
                 if (!l.Key.StartsWith("<"))
                 {
-                    newdt = UpdateVariable2("<" + l.Key + ">");
-                    if (newdt != "<" + l.Key + ">") l.Key = newdt;
+                    updated = ReplaceVariables("<" + l.Key + ">");
+                    if (updated != "<" + l.Key + ">") l.Key = updated;
                 }
             }
 
@@ -3854,7 +3848,7 @@ namespace Zalnovel.Tools.ALDADEX
             }
         }
 
-        private static string UpdateVariable2(string s)
+        private static string ReplaceVariables(string s)
         {
             foreach (var variable in FVariables)
             {
@@ -3884,9 +3878,9 @@ namespace Zalnovel.Tools.ALDADEX
                 // Wildcard checks with SetTo become Store entries in the grandparent.
                 if (data == "*" && node.QueryNode("SetTo") != null)
                 {
-                    var a = node.QueryNode("SetTo");
+                    var setTo = node.QueryNode("SetTo");
                     var store = l.Parent.QueryNode("Store") ?? l.Parent.AddNode("Store");
-                    store.AddChildren(node.Key, a.KeyValue);
+                    store.AddChildren(node.Key, setTo.KeyValue);
                     node.RemoveNode("SetTo");
                     if (node.Nodes.Count == 0) toRemove.Add(node.Key);
                 }
@@ -3894,8 +3888,7 @@ namespace Zalnovel.Tools.ALDADEX
 
             foreach (var node in toRemove)
             {
-                var data = node;
-                l.RemoveNode(data);
+                l.RemoveNode(node);
             }
 
             for (var i = 0; i < l.Nodes.Count; i++)
@@ -4014,25 +4007,25 @@ namespace Zalnovel.Tools.ALDADEX
         private static string[] MergeStrings(string[] p)
         {
             var s = "";
-            var bb = false;
+            var joining = false;
             for (var i = 0; i < p.Length; i++)
             {
                 // Adjacent quoted literals are joined, "a","b" becoming "ab".
                 if (p[i].StartsWith("\"") && p[i].EndsWith("\""))
                 {
-                    if (bb) s = s.Substring(0, s.Length - 1) + p[i].Substring(1);
+                    if (joining) s = s.Substring(0, s.Length - 1) + p[i].Substring(1);
                     else
                     {
                         if (!string.IsNullOrEmpty(s)) s += ",";
                         s += p[i];
-                        bb = true;
+                        joining = true;
                     }
                 }
                 else
                 {
                     if (!string.IsNullOrEmpty(s)) s += ",";
                     s += p[i];
-                    bb = false;
+                    joining = false;
                 }
             }
             return ParseInstructions(s);
@@ -4044,66 +4037,66 @@ namespace Zalnovel.Tools.ALDADEX
         private static string[] ParseInstructions(string val)
         {
             var instr = new List<string>();
-            var dvx = 0;
+            var i = 0;
             var length = val.Length;
-            var startIndex = dvx;
-            while (dvx < length && val[dvx] == ' ') dvx++;
+            var startIndex = i;
+            while (i < length && val[i] == ' ') i++;
 
-            while (dvx < length)
+            while (i < length)
             {
-                var y = val[dvx];
-                switch (y)
+                var ch = val[i];
+                switch (ch)
                 {
                     case '"':
                     {
-                        dvx++;
-                        var bz = 1;
-                        while (dvx < length && bz > 0)
+                        i++;
+                        var depth = 1;
+                        while (i < length && depth > 0)
                         {
-                            if (val[dvx] == '"') bz--;
-                            dvx++;
+                            if (val[i] == '"') depth--;
+                            i++;
                         }
                         break;
                     }
 
                     case ',':
                     {
-                        instr.Add(val.Substring(startIndex, dvx - startIndex).Trim());
-                        dvx++;
-                        while (dvx < length && val[dvx] == ' ') dvx++;
-                        startIndex = dvx;
+                        instr.Add(val.Substring(startIndex, i - startIndex).Trim());
+                        i++;
+                        while (i < length && val[i] == ' ') i++;
+                        startIndex = i;
                         break;
                     }
 
                     case '<':
                     {
-                        dvx++;
-                        var bz = 1;
-                        while (dvx < length && bz > 0)
+                        i++;
+                        var depth = 1;
+                        while (i < length && depth > 0)
                         {
-                            y = val[dvx];
-                            switch (y)
+                            ch = val[i];
+                            switch (ch)
                             {
                                 case '<':
-                                    bz++;
+                                    depth++;
                                     break;
                                 case '>':
-                                    bz--;
+                                    depth--;
                                     break;
                             }
-                            dvx++;
+                            i++;
                         }
                         break;
                     }
                     default:
-                        dvx++;
+                        i++;
                         break;
                 }
             }
 
-            if (startIndex < dvx)
+            if (startIndex < i)
             {
-                instr.Add(val.Substring(startIndex, dvx - startIndex).Trim());
+                instr.Add(val.Substring(startIndex, i - startIndex).Trim());
             }
 
             return instr.ToArray();
@@ -4218,25 +4211,23 @@ namespace Zalnovel.Tools.ALDADEX
 
                     var procedureBody = module.QueryNode("Template");
 
-                    var toTransform = procedureBody;
-
-                    Refactor.UpdateProcedureBody(toTransform, arguments);
+                    Refactor.UpdateProcedureBody(procedureBody, arguments);
 
                     callPoint.Clear();
 
                     // The first template node replaces the call; further ones are added to the
                     // call's parent.
-                    callPoint.Key = toTransform.Nodes[0].Key;
+                    callPoint.Key = procedureBody.Nodes[0].Key;
 
-                    callPoint.KeyValue = toTransform.Nodes[0].KeyValue;
+                    callPoint.KeyValue = procedureBody.Nodes[0].KeyValue;
 
-                    if (toTransform.Nodes.Count > 1)
+                    if (procedureBody.Nodes.Count > 1)
                     {
-                        for (var i = 1; i < toTransform.Nodes.Count; i++)
-                            callPoint.Parent.AddChildren(toTransform.Nodes[i]);
+                        for (var i = 1; i < procedureBody.Nodes.Count; i++)
+                            callPoint.Parent.AddChildren(procedureBody.Nodes[i]);
                     }
 
-                    callPoint.AddRange(toTransform.Nodes[0].Nodes);
+                    callPoint.AddRange(procedureBody.Nodes[0].Nodes);
                     FChanged = true;
 
                     foreach (var node in line.Nodes)
@@ -4254,18 +4245,18 @@ namespace Zalnovel.Tools.ALDADEX
         private static void RefreshLocalVariableNames(MetaTextLine l)
         {
             var data = l.Key;
-            var newdt = UpdateVariable(data);
-            if (newdt != data) l.Key = newdt;
+            var updated = UpdateVariable(data);
+            if (updated != data) l.Key = updated;
 
             // Values assigned via SetTo or Store that look like <name> are recorded as globals.
             var assign = (data == "SetTo") || l.Parent.Key == "Store";
 
             data = l.KeyValue;
-            newdt = UpdateVariable(data);
+            updated = UpdateVariable(data);
 
-            if (newdt != data)
+            if (updated != data)
             {
-                l.KeyValue = newdt;
+                l.KeyValue = updated;
             }
 
             if (data.StartsWith("<") && data.EndsWith(">") && assign)
@@ -4289,51 +4280,51 @@ namespace Zalnovel.Tools.ALDADEX
                 {
                     var part1 = s.IndexOf(".", pos, StringComparison.Ordinal);
                     var part2 = s.IndexOf(" ", pos, StringComparison.Ordinal);
-                    int l;
+                    int end;
                     if (part1 >= 0)
                     {
                         if (part2 >= 0)
                         {
                             if (part1 > part2)
-                                l = part2;
+                                end = part2;
                             else
-                                l = part1;
+                                end = part1;
                         }
-                        else l = part1;
+                        else end = part1;
                     }
                     else
                     {
-                        l = part2;
+                        end = part2;
                     }
                     // A variable name ends at the first . space , [ or >; missing separators mean
                     // end of string.
-                    if (l <= 0) l = s.Length;
+                    if (end <= 0) end = s.Length;
 
 
                     part2 = s.IndexOf(",", pos, StringComparison.Ordinal);
-                    if (part2 >= 0) l = Math.Min(l, part2);
+                    if (part2 >= 0) end = Math.Min(end, part2);
 
                     part2 = s.IndexOf("[", pos, StringComparison.Ordinal);
-                    if (part2 >= 0) l = Math.Min(l, part2);
+                    if (part2 >= 0) end = Math.Min(end, part2);
 
                     part2 = s.IndexOf(">", pos, StringComparison.Ordinal);
-                    if (part2 >= 0) l = Math.Min(l, part2);
+                    if (part2 >= 0) end = Math.Min(end, part2);
 
-                    var v = s.Substring(pos, l - pos);
+                    var name = s.Substring(pos, end - pos);
 
                     // Strings with quotes or "=" are not treated as variables.
-                    if (!v.Contains("\"") && !v.Contains("="))
+                    if (!name.Contains("\"") && !name.Contains("="))
                     {
                         // ?activator and ?event prefixes are never renamed.
-                        if (!FVariables.ContainsKey(v) && v != "?activator" && v != "?event")
+                        if (!FVariables.ContainsKey(name) && name != "?activator" && name != "?event")
                         {
                             FCounter++;
                             if (FCounter < FMaxLocalVariableIndex && FUseRegisters)
-                                FVariables.Add(v, "$" + (char) (FCounter + 65));
+                                FVariables.Add(name, "$" + (char) (FCounter + 65));
                             else if(FUseRegisters)
-                                FVariables.Add(v, "?v" + FCounter);
+                                FVariables.Add(name, "?v" + FCounter);
                             else
-                                FVariables.Add(v, "?v" + FCounter.ToString().PadLeft(2, '0'));
+                                FVariables.Add(name, "?v" + FCounter.ToString().PadLeft(2, '0'));
                         }
                     }
                 }
@@ -4382,39 +4373,38 @@ namespace Zalnovel.Tools.ALDADEX
 
         private static int FindArrow(string x)
         {
-            int i = 0, u = 0, j = 0, f = 0, fj = 0;
+            int i = 0, angles = 0, parens = 0, braces = 0;
             while (i < x.Length)
             {
                 switch (x[i])
                 {
                     case '<':
-                        u++;
+                        angles++;
                         break;
                     case '>':
-                        if(u > 0) u--;
+                        if(angles > 0) angles--;
                         break;
                     case '(':
-                        j++;
+                        parens++;
                         break;
                     case ')':
-                        if(j > 0) j--;
+                        if(parens > 0) parens--;
                         break;
                     case '{':
-                        f++;
+                        braces++;
                         break;
                     case '}':
-                        if(f > 0) f--;
+                        if(braces > 0) braces--;
                         break;
                     case '-':
                         // Only arrows outside <>, () and {} count.
-                        if (u == 0 && j == 0 && f == 0 && fj == 0 && i + 1 < x.Length && x[i + 1] == '>')
+                        if (angles == 0 && parens == 0 && braces == 0 && i + 1 < x.Length && x[i + 1] == '>')
                             return i;
                         break;
                 }
                 i++;
             }
-            var z = x.IndexOf("->", StringComparison.Ordinal);
-            if (z != -1) Console.WriteLine(@"Skipped: " + x);
+            if (x.IndexOf("->", StringComparison.Ordinal) != -1) Console.WriteLine(@"Skipped: " + x);
             return -1;
         }
 
@@ -4425,40 +4415,40 @@ namespace Zalnovel.Tools.ALDADEX
                 var count = line.Nodes.Count;
                 // Steps are padded to the digit count of the section total, so 12 sections give
                 // "00".."11".
-                var cnt1 = count.ToString().Length;
+                var width = count.ToString().Length;
                 var index = 0;
                 foreach (var node in line.Nodes)
                 {
                     if (node.Key != "Default" && node.Key != "Ignore" && node.Key != "Set")
                     {
-                        node.Key = index.ToString((System.IFormatProvider) System.Globalization.CultureInfo.InvariantCulture).PadLeft(cnt1, '0');
+                        node.Key = index.ToString(System.Globalization.CultureInfo.InvariantCulture).PadLeft(width, '0');
                         index++;
                     }
 
                     foreach (var node2 in node.Nodes)
                     {
-                        var l = new List<MetaTextLine>();
+                        var wildcards = new List<MetaTextLine>();
                         foreach (var node1 in node2.Nodes)
                         {
                             // Children with "*" and no nodes are removed.
                             if (node1.KeyValue == @"*" && node1.Nodes.Count == 0)
                             {
-                                l.Add(node1);
+                                wildcards.Add(node1);
                             }
                         }
-                        node2.RemoveNodes(l);
+                        node2.RemoveNodes(wildcards);
                     }
                 }
             } else if (line.Key == "Send" && string.IsNullOrEmpty(line.KeyValue))
             {
                 var count = line.Nodes.Count;
-                var cnt1 = count.ToString((System.IFormatProvider) System.Globalization.CultureInfo.InvariantCulture).Length;
+                var width = count.ToString(System.Globalization.CultureInfo.InvariantCulture).Length;
                 var index = 0;
                 foreach (var node in line.Nodes)
                 {
                     if (node.Key != "Receive")
                     {
-                        node.Key = index.ToString((System.IFormatProvider) System.Globalization.CultureInfo.InvariantCulture).PadLeft(cnt1, '0');
+                        node.Key = index.ToString(System.Globalization.CultureInfo.InvariantCulture).PadLeft(width, '0');
                         index++;
                     }
                 }
@@ -4485,10 +4475,10 @@ namespace Zalnovel.Tools.ALDADEX
                     // named "0".
                     if (n == 1)
                     {
-                        var zz = line.QueryNode("0");
-                        line.KeyValue = zz.KeyValue;
-                        line.RemoveNode(zz);
-                        foreach (var f in zz.Nodes)
+                        var step = line.QueryNode("0");
+                        line.KeyValue = step.KeyValue;
+                        line.RemoveNode(step);
+                        foreach (var f in step.Nodes)
                         {
                             line.Insert(0, f);
                         }
@@ -4524,8 +4514,8 @@ namespace Zalnovel.Tools.ALDADEX
             if (pTry == null) return null;
             FSections = 0;
             var result = new MetaTextLine(0, "Verify");
-            var r1 = result;
-            Instrument(root, ref r1, pTry, pExcept);
+            var active = result;
+            Instrument(root, ref active, pTry, pExcept);
             return result;
         }
 
@@ -4620,12 +4610,12 @@ namespace Zalnovel.Tools.ALDADEX
                 }
                 else if (value.StartsWith("Call"))
                 {
-                    var squn = value.Substring(4).Trim();
+                    var subroutineName = value.Substring(4).Trim();
 
-                    if (squn.StartsWith("<") && squn.EndsWith(">")) squn = squn.Substring(1, squn.Length - 2);
+                    if (subroutineName.StartsWith("<") && subroutineName.EndsWith(">")) subroutineName = subroutineName.Substring(1, subroutineName.Length - 2);
 
                     var module = MetaTextParser.ParseFile(root + Path.DirectorySeparatorChar + @"Templates" +
-                                                          Path.DirectorySeparatorChar + squn + ".utx");
+                                                          Path.DirectorySeparatorChar + subroutineName + ".utx");
 
                     var procedure = module.QueryNode("Procedure");
 
@@ -4633,27 +4623,25 @@ namespace Zalnovel.Tools.ALDADEX
                     {
                         var arguments = new Dictionary<string, string>();
 
-                        foreach (var g in procedure.Nodes)
+                        foreach (var variable in procedure.Nodes)
                         {
-                            arguments.Add(g.Key, g.KeyValue);
+                            arguments.Add(variable.Key, variable.KeyValue);
                         }
 
-                        foreach (var h in node.Nodes)
+                        foreach (var variable in node.Nodes)
                         {
-                            arguments[h.Key] = h.KeyValue;
+                            arguments[variable.Key] = variable.KeyValue;
                         }
 
                         var procedureBody = module.QueryNode("Template");
 
-                        var toTransform = procedureBody;
+                        Refactor.UpdateProcedureBody(procedureBody, arguments);
 
-                        Refactor.UpdateProcedureBody(toTransform, arguments);
-
-                        active = Instrument(root, ref active, toTransform, except);
+                        active = Instrument(root, ref active, procedureBody, except);
                     }
                     else
                     {
-                        throw new Exception(@"Ошибка обработки " + root + Path.DirectorySeparatorChar + @"handlers.utx : Процедура " + squn + @" не определена.");
+                        throw new Exception(@"Ошибка обработки " + root + Path.DirectorySeparatorChar + @"handlers.utx : Процедура " + subroutineName + @" не определена.");
                     }
                 }
                 else if (value.StartsWith("Raise"))
@@ -4723,18 +4711,18 @@ namespace Zalnovel.Tools.ALDADEX
 
         public class InjectionType
         {
-            public InjectionType(string i1, MetaTextLine i2, MetaTextLine i3)
+            public InjectionType(string field, MetaTextLine section, MetaTextLine line)
             {
-                Item1 = i1;
-                Item2 = i2;
-                Item3 = i3;
+                Field = field;
+                Section = section;
+                Line = line;
             }
 
-            public string Item1 { get; set; }
+            public string Field { get; set; }
 
-            public MetaTextLine Item2 { get; set; }
+            public MetaTextLine Section { get; set; }
 
-            public MetaTextLine Item3 { get; set; }
+            public MetaTextLine Line { get; set; }
         }
     }
 }
