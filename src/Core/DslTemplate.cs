@@ -188,8 +188,7 @@ namespace Zalnovel.Core {
             var lInjections = new List<Injection>() ;
             // Child lines of key fill a "[[Content]]" placeholder if the template has one.
             if (key.Nodes.Count > 0) InjectSection("Content", lTemplate, key, lInjections);
-            foreach (var line in FBody.QueryNode("DSL").Nodes) {
-                var lSection = line;
+            foreach (var lSection in FBody.QueryNode("DSL").Nodes) {
                 // A DSL child's value selects its role: closure, section, next, or otherwise a
                 // named argument whose default is that value.
                 if (lSection.KeyValue == "closure") {
@@ -219,8 +218,7 @@ namespace Zalnovel.Core {
             if (lArguments.Count > 0) Refactor.UpdateProcedureBody(lTemplate, lArguments);
             // Argument and section nodes are consumed from key; "next" ones are not present on
             // key.
-            foreach (var line in FBody.QueryNode("DSL").Nodes) {
-                var lSection = line;
+            foreach (var lSection in FBody.QueryNode("DSL").Nodes) {
                 if (lSection.KeyValue != "next") key.RemoveNode(lSection.Key);
             }
 
@@ -232,8 +230,7 @@ namespace Zalnovel.Core {
                 var lFlag = false;
                 // Collects next and every later sibling, so a "[[Next]]" placeholder absorbs the
                 // rest of the block.
-                foreach (var n in lParent.Nodes) {
-                    var x = n;
+                foreach (var x in lParent.Nodes) {
                     if (lFlag) {
                         lAdd.AddChild(x);
                     } else if (x == next) {
@@ -341,8 +338,7 @@ namespace Zalnovel.Core {
                             key.KeyValue = lTemplate.Nodes[0].KeyValue;
                             lSend.AddChildren(key);
                             key.Clear();
-                            foreach (var lLine in lTemplate.Nodes[0].Nodes) {
-                                var x = lLine;
+                            foreach (var x in lTemplate.Nodes[0].Nodes) {
                                 // Keywords such as Set or Receive belong to the Send itself, not
                                 // to the receiver.
                                 if (!H.IsKeyword(x.Key)) key.AddChildren(x); else {
@@ -401,8 +397,7 @@ namespace Zalnovel.Core {
             inserted.Key = Refactor.QueryNextSectionIndex(lSend);
             if (!string.IsNullOrEmpty(inserted.KeyValue)) {
                 var lRemove = new List<MetaTextLine>();
-                foreach (var lineItem in inserted.Nodes) {
-                    var lKeyword = lineItem;
+                foreach (var lKeyword in inserted.Nodes) {
                     if (H.IsKeyword(lKeyword.Key)) {
                         lSend.AddChildren(lKeyword);
                         lRemove.Add(lKeyword);
@@ -413,16 +408,14 @@ namespace Zalnovel.Core {
                 lSend.AddChildren(inserted);
             } else {
                 var lRemove = new List<MetaTextLine>();
-                foreach (var lineItem in inserted.Nodes) {
-                    var lLine = lineItem;
+                foreach (var lLine in inserted.Nodes) {
                     if (H.IsKeyword(lLine.Key)) {
                         lSend.AddChildren(lLine);
                         lRemove.Add(lLine);
                     }
                 }
                 inserted.RemoveNodes(lRemove);
-                foreach (var lineItem in inserted.Nodes) {
-                    var lLine = lineItem;
+                foreach (var lLine in inserted.Nodes) {
                     lLine.Key = Refactor.QueryNextSectionIndex(lSend);
                     lSend.AddChildren(lLine);
                 }
@@ -470,41 +463,41 @@ namespace Zalnovel.Core {
         /// </summary>
         private string ParseClosureParameters(string args, Dictionary<string, string> arguments) {
             var lParamCount = 1;
-            int lP = 0;
-            int lA = 0;
-            int lC = 0;
-            int ib = 0;
-            while (ib < args.Length && lParamCount > 0) {
-                switch (args[ib]) {
+            int lParens = 0;
+            int lAngles = 0;
+            int lBraces = 0;
+            int i = 0;
+            while (i < args.Length && lParamCount > 0) {
+                switch (args[i]) {
                     case ',': {
-                        if (lP == 0 && lA == 0 && lC == 0) lParamCount--;
+                        if (lParens == 0 && lAngles == 0 && lBraces == 0) lParamCount--;
                         break;
                     }
                     case '(' :
-                        lP++;
+                        lParens++;
                         break;
                     case ')' :
-                        if (lP > 0) lP--;
+                        if (lParens > 0) lParens--;
                         break;
                     case '<' :
-                        lA++;
+                        lAngles++;
                         break ;
                     case '>' :
-                        if (lA > 0) lA--;
+                        if (lAngles > 0) lAngles--;
                         break;
                     case '{' :
-                        lC++;
+                        lBraces++;
                         break;
                     case '}' :
-                        if (lC > 0) lC--;
+                        if (lBraces > 0) lBraces--;
                         break;
                 }
-                ib++;
+                i++;
             }
-            var lParameters = args.Substring(0, ib).Trim();
+            var lParameters = args.Substring(0, i).Trim();
             if (lParameters.EndsWith(",")) lParameters = lParameters.Substring(0, lParameters.Length - 1);
             ParseArguments(lParameters, arguments);
-            return args.Substring(ib);
+            return args.Substring(i);
         }
 
         private void ParseArguments(string item, Dictionary<string, string> arguments) {
@@ -578,8 +571,7 @@ namespace Zalnovel.Core {
         }
 
         private Regex MakeRegex(string format) {
-            var Result = new Regex(MakeRegexStr(format));
-            return Result;
+            return new Regex(MakeRegexStr(format));
         }
 
         /// <summary>

@@ -8,12 +8,12 @@ namespace Zalnovel.Core {
         /// nested "&lt;&lt;x&gt;&gt;" stays whole; returns "" if there is none.
         /// </summary>
         public static string GetAlias(this MetaTextLine line) {
-            var Value = line.KeyValue;
-            var i = Value.IndexOf("<", StringComparison.Ordinal);
-            var j = Value.IndexOf(">", StringComparison.Ordinal);
+            var value = line.KeyValue;
+            var i = value.IndexOf("<", StringComparison.Ordinal);
+            var j = value.IndexOf(">", StringComparison.Ordinal);
             if (i > -1 && j > i) {
-                while (j + 1 < Value.Length && Value[j + 1] == '>') j++;
-                return Value.Substring(i, j - i + 1).Trim();
+                while (j + 1 < value.Length && value[j + 1] == '>') j++;
+                return value.Substring(i, j - i + 1).Trim();
             }
             return "";
         }

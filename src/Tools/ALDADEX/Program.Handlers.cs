@@ -222,7 +222,7 @@ namespace Zalnovel.Tools.ALDADEX
                         FCounter++;
                     }
 
-                    FVariables.Add("<Self>", "$Z");
+                    FVariables.Add("<Self>", H.Registers.Self);
 
                     foreach (var handler in h.Nodes)
                     {
@@ -232,7 +232,7 @@ namespace Zalnovel.Tools.ALDADEX
                 else
                 {
                     FVariables.Clear();
-                    FVariables.Add("<Self>", "$Z");
+                    FVariables.Add("<Self>", H.Registers.Self);
                     foreach (var handler in h.Nodes)
                     {
                         OptimizeGlobalVariables(handler);
