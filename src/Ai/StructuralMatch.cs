@@ -237,7 +237,7 @@ namespace Zalnovel.Ai
         {
             MetaTextLine result;
             if (NamedNodes.TryGetValue(variable, out result))
-                return object.ReferenceEquals((object)result, (object)value);
+                return object.ReferenceEquals(result, value);
 
             NamedNodes.Add(variable, value);
             return true;

@@ -20,8 +20,7 @@ namespace Zalnovel.Ai
             if (FPattern == null)
                 FPattern = GetPattern();
 
-            var pattern = FPattern;
-            var match = StructuralMatch.Match(pattern, root, false);
+            var match = StructuralMatch.Match(FPattern, root, false);
             // The rule's own Fire result decides whether the firing counts.
             if (match != null)
                 return Fire(root, match);

@@ -151,29 +151,29 @@ namespace Zalnovel.Model
     /// </summary>
     static int FindComment(string v, int startPos)
     {
-      var q = false;
-      var ag = 0;
+      var quoted = false;
+      var angles = 0;
       for (int index = startPos, n = v.Length; index < n; ++index)
       {
         switch (v[index])
         {
           case '"':
-            q ^= true;
+            quoted ^= true;
             break;
 
           case '<':
-            ag++;
+            angles++;
             break;
 
           case '>':
             // Only checked from position 2, so a '>' at 0 or 1 never closes a bracket.
             if (index > 1 && v[index - 1] != '-')
-              ag--;
+              angles--;
             break;
 
           case ';':
           case '|':
-            if (!q && ag == 0) return index;
+            if (!quoted && angles == 0) return index;
             break;
         }
       }
@@ -186,32 +186,32 @@ namespace Zalnovel.Model
     /// </summary>
     static int FindDivider(string v)
     {
-      var jb = false;
-      var ag = 0;
+      var quoted = false;
+      var angles = 0;
       for (int index = 0, n = v.Length; index < n; ++index)
       {
         switch (v[index])
         {
           case ':':
-            if (!jb && ag == 0)
+            if (!quoted && angles == 0)
               return index;
             break;
 
           case '"':
-            jb = !jb;
+            quoted = !quoted;
             break;
 
           case '<':
-            ag++;
+            angles++;
             break;
 
           case '>':
-            ag--;
+            angles--;
             break;
 
           case ';':
           case '|':
-            if (!jb && ag == 0) return index;
+            if (!quoted && angles == 0) return index;
             break;
         }
       }
@@ -257,8 +257,8 @@ namespace Zalnovel.Model
       }
       set
       {
-        var a = Value;
-        if (string.IsNullOrEmpty(a))
+        var text = Value;
+        if (string.IsNullOrEmpty(text))
         {
           Value = value;
           FKeyName = string.Empty;
@@ -266,15 +266,15 @@ namespace Zalnovel.Model
         }
 
         // Unlike FindDivider, this ignores quotes and brackets.
-        var b = a.FindFirstOf( new[] { ':', ';', '|' } );
-        if (b > 0)
+        var divider = text.FindFirstOf( new[] { ':', ';', '|' } );
+        if (divider > 0)
         {
-          var s = a.Substring( 0, b );
+          var s = text.Substring( 0, divider );
           var ts = s.TrimStart();
 
           // Keeps the original indentation and everything from the divider on; e.g. "  a : 1" with
           // "b" gives "  b : 1".
-          Value = new string( ' ', s.Length - ts.Length ) + value + a.Substring( b );
+          Value = new string( ' ', s.Length - ts.Length ) + value + text.Substring( divider );
           FKeyName = string.Empty;
         }
         else
@@ -344,11 +344,11 @@ namespace Zalnovel.Model
       {
         // Set before Value, but Value's setter clears it, so the cache is emptied again.
         FKeyValue = value;
-        var a = DividerPosition;
-        var b = Value;
+        var divider = DividerPosition;
+        var text = Value;
         // An empty value leaves the key and divider text with no value.
-        if (string.IsNullOrEmpty(value)) { Value = a > 0 ? b.Substring(0, a) : Value.TrimEnd(); }
-        else { Value = ((a > 0 ? b.Substring(0, a).TrimEnd() : Value.TrimEnd()) + " : " + value); }
+        if (string.IsNullOrEmpty(value)) { Value = divider > 0 ? text.Substring(0, divider) : Value.TrimEnd(); }
+        else { Value = ((divider > 0 ? text.Substring(0, divider).TrimEnd() : Value.TrimEnd()) + " : " + value); }
       }
     }
 
@@ -437,14 +437,12 @@ namespace Zalnovel.Model
         newIdent = "";
 
       r += Environment.NewLine;
-      MetaTextLine t;
       // "@nonutx" children are written verbatim with "\n", not re-serialized.
       if (KeyValue == "@nonutx")
       {
         foreach (var n in FNodes)
         {
-          t = n;
-          r += t.Value;
+          r += n.Value;
           r += "\n";
         }
       }
@@ -453,8 +451,7 @@ namespace Zalnovel.Model
         // ReSharper disable once LoopCanBeConvertedToQuery
         foreach (var n in FNodes)
         {
-          t = n;
-          r += t.Serialize(ident + newIdent);
+          r += n.Serialize(ident + newIdent);
         }
       }
       return r;
@@ -478,11 +475,11 @@ namespace Zalnovel.Model
         if (i < 0)
           i = Value.Length;
 
-        var lUtx3Start = Value.LastIndexOf("|", StringComparison.Ordinal);
-        if (lUtx3Start < 0)
-          lUtx3Start = Value.Length;
+        var lastBar = Value.LastIndexOf("|", StringComparison.Ordinal);
+        if (lastBar < 0)
+          lastBar = Value.Length;
 
-        var startPos = i < lUtx3Start ? i : lUtx3Start;
+        var startPos = i < lastBar ? i : lastBar;
 
         if (startPos > 0)
           return Value.Substring(startPos).Trim();

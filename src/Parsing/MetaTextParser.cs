@@ -69,7 +69,7 @@ namespace Zalnovel.Parsing
                 }
 
                 if (gaperror && reporter != null)
-                    reporter.RegisterMessage(Severity.Error, line - 1, 0, 1, "E0000007 Нарушение формата UniText (разрыв в теле скрипта. Инструкции далее исполняться не будут).", new IQuickFixAction[0]);
+                    reporter.RegisterMessage(Severity.Error, line - 1, 0, 1, Errors.E0000007, new IQuickFixAction[0]);
                 gaperror = false;
 
                 var strlen = original.Length;
@@ -101,11 +101,11 @@ namespace Zalnovel.Parsing
                             level_offset = offset;
                             current = new MetaTextLine(line, original, current);
                         } else if (reporter != null)
-                            reporter.RegisterMessage(Severity.Error, line, 0, offset, Platform.Math.IsOdd(offset) ? "E0000001 Нарушение формата UniText (нечетный отступ)." : "E0000002 Нарушение формата UniText (ошибка в иерархии - слишком большой отступ).", new IQuickFixAction[] { new QuickFixIdent(new MetaTextLine(line, original)) });
+                            reporter.RegisterMessage(Severity.Error, line, 0, offset, Platform.Math.IsOdd(offset) ? Errors.E0000001 : Errors.E0000002, new IQuickFixAction[] { new QuickFixIdent(new MetaTextLine(line, original)) });
                     } else if (offset < level_offset) {
                         if (Platform.Math.IsOdd(offset) && offset != 0) {
                             if (reporter != null)
-                                reporter.RegisterMessage(Severity.Error, line, 0, offset, "E0000001 Нарушение формата UniText (нечетный отступ).", new IQuickFixAction[] { new QuickFixIdent(new MetaTextLine(line, original)) });
+                                reporter.RegisterMessage(Severity.Error, line, 0, offset, Errors.E0000001, new IQuickFixAction[] { new QuickFixIdent(new MetaTextLine(line, original)) });
                         } else {
                             // The walk climbs depth+1 parents: depth levels plus the sibling step.
                             // For example, going back from offset 6 to 2 gives depth 2, so three
@@ -166,8 +166,8 @@ namespace Zalnovel.Parsing
             Int32 lineoffset = 0;
 
             int col = 0, line = 0, i = 0;
-            Boolean north = false;
-            Int32 norlevel = 0;
+            Boolean nonUtx = false;
+            Int32 nonUtxLevel = 0;
 
             while (i < length) {
                 switch (source[i]) {
@@ -230,8 +230,8 @@ namespace Zalnovel.Parsing
                             // Inside an @nonutx block, deeper lines are stored verbatim under the
                             // marked node. The first line that is not deeper ends the block and is
                             // parsed normally.
-                            if (north) {
-                                if (col > norlevel) {
+                            if (nonUtx) {
+                                if (col > nonUtxLevel) {
                                     current.AddChild(new MetaTextLine(line, source.Substring(lineoffset, i - lineoffset).TrimEnd()));
                                     i++;
                                     line++;
@@ -239,12 +239,12 @@ namespace Zalnovel.Parsing
                                     col = 0;
                                     break;
                                 }
-                                north = false;
+                                nonUtx = false;
                             }
                             if (gaperror) {
                                 // The gap error is reported against the blank line just before
                                 // this one.
-                                reporter.RegisterMessage(Severity.Error, line - 1, 0, 1, "E0000007 Нарушение формата UniText (разрыв в теле скрипта. Инструкции далее исполняться не будут).", new IQuickFixAction[0]);
+                                reporter.RegisterMessage(Severity.Error, line - 1, 0, 1, Errors.E0000007, new IQuickFixAction[0]);
                                 gaperror = false;
                             }
                             var str = source.Substring(lineoffset, i - lineoffset).Trim();
@@ -253,10 +253,10 @@ namespace Zalnovel.Parsing
                                     level_offset = col;
                                     current = new MetaTextLine(line, str, current);
                                 } else
-                                    reporter.RegisterMessage(Severity.Error, line, 0, col, Platform.Math.IsOdd(col) ? "E0000001 Нарушение формата UniText (нечетный отступ)." : "E0000002 Нарушение формата UniText (ошибка в иерархии - слишком большой отступ).", new IQuickFixAction[] { new QuickFixIdent(new MetaTextLine(line, str)) });
+                                    reporter.RegisterMessage(Severity.Error, line, 0, col, Platform.Math.IsOdd(col) ? Errors.E0000001 : Errors.E0000002, new IQuickFixAction[] { new QuickFixIdent(new MetaTextLine(line, str)) });
                             } else if (col < level_offset) {
                                 if (Platform.Math.IsOdd(col) && col != 0)
-                                    reporter.RegisterMessage(Severity.Error, line, 0, col, "E0000001 Нарушение формата UniText (нечетный отступ).", new IQuickFixAction[] { new QuickFixIdent(new MetaTextLine(line, str)) });
+                                    reporter.RegisterMessage(Severity.Error, line, 0, col, Errors.E0000001, new IQuickFixAction[] { new QuickFixIdent(new MetaTextLine(line, str)) });
                                 else {
                                     // Same pop rule as the line-based parser: (level_offset -
                                     // col)/2 + 1 parents.
@@ -273,8 +273,8 @@ namespace Zalnovel.Parsing
                             line++;
                             lineoffset = i;
                             if (str.EndsWith("@nonutx")) {
-                                north = true;
-                                norlevel = col;
+                                nonUtx = true;
+                                nonUtxLevel = col;
                                 // Records the indent of the marked line; only lines indented
                                 // strictly beyond it are captured.
                                 current.NonUtx = true;

@@ -33,6 +33,6 @@ namespace Zalnovel.Parsing {
     public Boolean StackAllowed { get; set; }
     public Int32 Priority { get; set; }
 
-    public static TokenBundle StringBundle => TokenBundle.FStringBundle;
+    public static TokenBundle StringBundle => FStringBundle;
   }
 }

@@ -95,8 +95,7 @@ namespace Zalnovel.Platform {
     /// ("&lt;a&gt;", 5) gives "  &lt;a&gt;  ".
     /// </summary>
     private static String PrettyPrint(String propname, Int32 width) {
-      var prepend = propname;
-      return prepend.Length < width ? "  " + prepend.PadRight(width, ' ') : "  " + prepend;
+      return propname.Length < width ? "  " + propname.PadRight(width, ' ') : "  " + propname;
     }
 
     /// <summary>

@@ -16,10 +16,9 @@ namespace Zalnovel.Platform {
 
     public static Boolean IsLinux {
       get {
-        var platformId = (Int32)Environment.OSVersion.Platform;
-        // 4 and 6 are PlatformID.Unix and MacOSX, so macOS also counts here. 128 is the older Mono
-        // Unix value.
-        return platformId == 4 || platformId == 6 || platformId == 128;
+        var platformId = Environment.OSVersion.Platform;
+        // macOS also counts here. 128 is the older Mono Unix value, which has no PlatformID name.
+        return platformId == PlatformID.Unix || platformId == PlatformID.MacOSX || (Int32)platformId == 128;
       }
     }
 
@@ -29,7 +28,7 @@ namespace Zalnovel.Platform {
         : "exe";
     }
 
-    public static String Executable => Os.FExtension;
-    public static String Separator => Os.FSeparator;
+    public static String Executable => FExtension;
+    public static String Separator => FSeparator;
   }
 }

@@ -68,10 +68,10 @@ namespace Zalnovel.Refactoring
                         continue;
                     }
                 }
-                var b0 = result.Substring(0, next);
-                b0 += newval;
-                b0 += result.Substring(next + var.Length);
-                result = b0;
+                var replaced = result.Substring(0, next);
+                replaced += newval;
+                replaced += result.Substring(next + var.Length);
+                result = replaced;
                 next += newval.Length;
             }
             return result;
