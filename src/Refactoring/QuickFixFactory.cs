@@ -21,8 +21,7 @@ namespace Zalnovel.Refactoring
         /// </summary>
         public IQuickFixAction Create(MetaTextLine root)
         {
-            var res = (T)Activator.CreateInstance(typeof(T), new object[] { root });
-            return res;
+            return (T)Activator.CreateInstance(typeof(T), new object[] { root });
         }
     }
 }
