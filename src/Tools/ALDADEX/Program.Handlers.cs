@@ -251,7 +251,7 @@ namespace Zalnovel.Tools.ALDADEX
                 var stateMachine = ValidateHandlersUsage(machine);
                 // goal is the last non-root handler group processed above; handlers listed by
                 // ValidateStateMachine as unbound are dropped from it.
-                if (goal != null) goal.RemoveNodes(HandlersToDelete);
+                if (goal != null) goal.RemoveNodes(FHandlersToDelete);
                 RemoveActivatorSourceId(handlers);
                 FixParents(handlers);
                 // Structural optimization repeats until a full pass reports no change; each pass
@@ -262,7 +262,7 @@ namespace Zalnovel.Tools.ALDADEX
 
                 if (goal != null)
                 {
-                    goal.RemoveNodes(HandlersToDelete);
+                    goal.RemoveNodes(FHandlersToDelete);
                 }
 
                 // In small mode locals are renamed again because the optimization passes may have

@@ -34,7 +34,7 @@ namespace Zalnovel.Tools.ALDADEX
         /// Names of handlers to drop: filled with unbound handlers and handlers left with no useful
         /// code.
         /// </summary>
-        private static readonly List<string> HandlersToDelete = new List<string>();
+        private static readonly List<string> FHandlersToDelete = new List<string>();
         private static int FCode = 0;
         private static readonly Dictionary<string, string> FVariables = new Dictionary<string, string>();
         /// <summary>
@@ -1808,7 +1808,7 @@ namespace Zalnovel.Tools.ALDADEX
             var states = machine.QueryNode("States");
             if (states != null)
             {
-                foreach (var deleted in HandlersToDelete)
+                foreach (var deleted in FHandlersToDelete)
                 {
                     foreach (var state in states.Nodes)
                     {
@@ -2500,7 +2500,7 @@ namespace Zalnovel.Tools.ALDADEX
             // Если у нас нет кода
             if (handler.Nodes.Count == 0)
             {
-                HandlersToDelete.Add(handler.Key);
+                FHandlersToDelete.Add(handler.Key);
                 return;
             }
             var verify = handler.QueryNode("Verify");
@@ -2515,7 +2515,7 @@ namespace Zalnovel.Tools.ALDADEX
                 if (H.IsKeyword(word.Key)) return;
                 // A handler whose only Verify section holds one plain check and no reactions does
                 // nothing and is deleted.
-                HandlersToDelete.Add(verify.Parent.Key);
+                FHandlersToDelete.Add(verify.Parent.Key);
             }
         }
 
@@ -4150,7 +4150,7 @@ namespace Zalnovel.Tools.ALDADEX
                     {
                         RegisterError("E0020004 Такой обработчик не привязан к переходам " + k.Key);
                         // Unbound handlers are reported and deleted.
-                        HandlersToDelete.Add(k.Key);
+                        FHandlersToDelete.Add(k.Key);
                     }
                 }
             }
